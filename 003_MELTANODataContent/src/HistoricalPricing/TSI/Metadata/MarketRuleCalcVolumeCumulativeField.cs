@@ -1,0 +1,52 @@
+using Newtonsoft.Json.Linq;
+using NLog;
+
+
+namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
+
+
+internal sealed class MarketRuleCalcVolumeCumulativeField : MarketRuleField, IMarketRuleField
+{
+	private readonly FidValue _value;
+
+	private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+	MarketRuleField.DateTimeType IMarketRuleField.DateTimeType => MarketRuleField.DateTimeType.None;
+
+
+	public MarketRuleCalcVolumeCumulativeField(JObject field)
+		: base(field)
+	{
+		string text = "cummulativeVolume";
+		if (!(field?[text] is JObject value))
+		{
+			logger.Warn($"Failed to extract '{text}' from rule: {field}");
+		}
+		else
+		{
+			_value = new FidValue(value);
+		}
+	}
+
+	/// <summary>
+	/// Volume since the previous row, derived from running totals kept on the summarizer.
+	/// </summary>
+	public JValue GenerateValue(ISummarizer summarizer, System.Action<int> qualifierCb = null)
+	{
+		JValue jValue = null;
+		JValue jValue2 = _value.EvalulateValue(summarizer);
+		if (jValue2 != null)
+		{
+			// The first cumulative value seen has no predecessor, so it yields null but still
+			// seeds the running total.
+			if (summarizer.PrevCumulativeVolume != null)
+			{
+				// For example, totals of 1500 then 1800 give 300; the subtraction uses int.
+				int value = jValue2.ToObject<int>() - summarizer.PrevCumulativeVolume.ToObject<int>();
+				jValue = new JValue(value);
+			}
+			summarizer.PrevCumulativeVolume = jValue2;
+		}
+		return jValue;
+	}
+}

@@ -1,0 +1,18 @@
+namespace MELTANO.Data.Content.News
+{
+    /// <summary>
+    /// News urgency type.
+    /// </summary>
+    public enum NewsUrgencyType
+    {
+        /// <summary>
+        /// Regular.
+        /// </summary>
+        Regular = 0,
+
+        /// <summary>
+        /// Hot.
+        /// </summary>
+        Hot = 1,
+    }
+}

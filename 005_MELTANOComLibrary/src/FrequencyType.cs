@@ -1,0 +1,12 @@
+namespace MELTANO.ComLibrary
+{
+    internal enum FrequencyType
+    {
+        Stream,
+        Snap,
+        Seconds,
+        Minutes,
+        Hours,
+        Days
+    }
+}
