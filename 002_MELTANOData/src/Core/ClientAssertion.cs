@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens;
 using NLog;
-using MELTANO.Data.Content;
 using MELTANO.Data.Delivery.Request;
 using Newtonsoft.Json.Linq;
 using static MELTANO.Data.Core.Session;
@@ -314,12 +313,12 @@ namespace MELTANO.Data.Core
             get { return IsDefined; }
         }
         /// <summary>
-        /// This goes straight to AuthorizeClientAsync, so no authenticated event is reported on
-        /// this path; only RefreshTokenAsync reports one. takeExclusiveControl is not used.
+        /// Goes through AuthorizeAsync, so a successful call also reports the authenticated
+        /// event and arms the refresh timer. takeExclusiveControl is not used.
         /// </summary>
         Task<bool> IGrant.AuthorizeAsync(bool takeExclusiveControl, CancellationToken cancellationToken)
         {
-            return AuthorizeClientAsync(cancellationToken);
+            return AuthorizeAsync(cancellationToken);
         }
         /// <summary>
         /// Init must run before any other member, since Session, Refresh, the audience and the HTTP

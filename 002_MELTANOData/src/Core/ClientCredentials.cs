@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
-using MELTANO.Data.Content;
 using MELTANO.Data.Delivery.Request;
 using Newtonsoft.Json.Linq;
 using static MELTANO.Data.Core.Session;

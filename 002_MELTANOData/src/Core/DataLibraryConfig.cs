@@ -1,4 +1,3 @@
-using MELTANO.Data.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -1,4 +1,3 @@
-using MELTANO.Data.Configuration;
 using Newtonsoft.Json.Linq;
 using System.IO;
 

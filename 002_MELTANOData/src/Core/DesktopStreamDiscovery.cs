@@ -1,6 +1,6 @@
 using MELTANO.Data.Delivery;
 using MELTANO.Data.Delivery.Stream;
-using MELTANO.Data.Delivery.Stream.Connection;
+using static MELTANO.Data.Delivery.Stream.Connection;
 
 using Newtonsoft.Json.Linq;
 

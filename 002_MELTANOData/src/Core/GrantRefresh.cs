@@ -150,7 +150,7 @@ namespace MELTANO.Data.Core
                 logger.Debug("Refreshing all RDP tokens...");
 
                 // Full authorization instead of a refresh, used once the refresh path has failed.
-                bool recovered = await Grant.AuthorizeAsync(refreshTokens: false).ConfigureAwait(false);
+                bool recovered = await Grant.AuthorizeAsync(false, default).ConfigureAwait(false);
 
                 if (recovered)
                 {

@@ -33,18 +33,6 @@ namespace MELTANO.Data.Core
     }
 
     /// <summary>
-    /// Discovery results for one streaming API: the default connection, every endpoint, and a table
-    /// keyed by name.
-    /// </summary>
-    internal interface IStreamingApiNode
-    {
-        IEndpointNode? DefaultStreamingConnection { get; }
-        IList<IStreamingEndpoint> DiscoveredEndpoints { get; }
-        IDictionary<string, IEndpointNode> EndpointTable { get; }
-        IList<string?> ServiceEndpoints { get; }
-    }
-
-    /// <summary>
     /// One resolvable streaming location. StreamConnectionTask lets concurrent requesters await a
     /// single connection attempt instead of opening several.
     /// </summary>

@@ -21,7 +21,7 @@ namespace MELTANO.Data.Core
     using Method = System.Net.Http.HttpMethod;
 
     internal class PlatformSessionCore : SessionCore,
-        IPlatformSession
+        IPlatformSession, ISessionData, ISessionStream
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 

@@ -1,6 +1,3 @@
-using MELTANO.Data.Delivery.Stream.Connection;
-using MELTANO.Data.Delivery.Session;
-
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Collections.Generic;

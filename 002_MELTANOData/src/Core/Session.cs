@@ -205,6 +205,16 @@ namespace MELTANO.Data.Core
             /// Value for EventCode which indicates that the client application attempt to revoke token was interrupted by a failure
             /// </summary>
             TokenRevokeFailed = 9,
+
+            /// <summary>
+            /// Value for EventCode which indicates that the session connection was re-established after a loss.
+            /// </summary>
+            SessionConnectionReestablished = 10,
+
+            /// <summary>
+            /// Value for EventCode which indicates that the streaming connection is recovering its open streams.
+            /// </summary>
+            StreamingRecovering = 11,
         }
 
         /// <summary>

@@ -43,6 +43,8 @@ namespace MELTANO.Data.Delivery.Queue
 
         private Params RequestParams { get; set; } = new Params();
 
+        public IAWSSubscriberParams Properties => RequestParams;
+
         /// <summary>
         /// Our crypto object for decoding our messages:
         /// </summary>

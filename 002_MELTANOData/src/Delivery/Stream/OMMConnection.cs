@@ -1,4 +1,4 @@
-using MELTANO.Data.Core.Session;
+using static MELTANO.Data.Core.Session;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using MELTANO.Data.Content;
 using MELTANO.Data.Core;
 
 using Newtonsoft.Json;
@@ -372,6 +371,7 @@ namespace MELTANO.Data.Delivery.Stream
         public enum State
         {
             Opened,
+            Pending,
             Closed,
             Duplicated
         }

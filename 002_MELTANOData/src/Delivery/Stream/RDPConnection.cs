@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Timers;
-using MELTANO.Data.Core.Session;
+using static MELTANO.Data.Core.Session;
 using MELTANO.Data.Delivery.Stream;
 using Newtonsoft.Json.Linq;
 using NLog;
