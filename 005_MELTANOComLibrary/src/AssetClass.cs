@@ -1,4 +1,4 @@
-using MELTANO.Data.Content.SearchService.Search;
+using static MELTANO.Data.Content.SearchService.Search;
 
 namespace MELTANO.ComLibrary
 {

@@ -165,7 +165,7 @@ namespace MELTANO.ComLibrary
         public static string GetCell(ExcelRange cell)
         {
             // Returns a relative A1 address such as B3, without dollar signs.
-            return cell[false, false, XlReferenceStyle.xlA1];
+            return cell.Address[false, false, XlReferenceStyle.xlA1];
         }
 
         public const string xlErrNA = "#N/A";

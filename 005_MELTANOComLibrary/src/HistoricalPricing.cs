@@ -14,7 +14,6 @@ using TimeZoneConverter;
 
 using MELTANO.Data.Delivery.Request;
 using MELTANO.Data.Delivery.Stream;
-using MELTANO.Data.Delivery.WebSocket;
 using MELTANO.Data.Content.HistoricalPricing;
 using static MELTANO.Data.Content.HistoricalPricing.Events;
 using static MELTANO.Data.Content.HistoricalPricing.Summaries;
@@ -817,7 +816,7 @@ namespace MELTANO.ComLibrary
 			_localTimezones.Clear();
 			if (!IsInterday() && _requestMode.Timezone.ToLower() == "local")
 			{
-				IDataSetDefinition definition = FundamentalAndReference.Definition(new string[] { instrument })
+				IDataSetDefinition definition = MELTANO.Data.Content.Data.FundamentalAndReference.Definition(new string[] { instrument })
 													  .Fields(new string[] { "TR.MASOperatingTZ" });
 
 				var response = definition.GetData();
@@ -832,7 +831,7 @@ namespace MELTANO.ComLibrary
 			_localTimezones.Clear();
 			if (!IsInterday() && _requestMode.Timezone.ToLower() == "local")
 			{
-				IDataSetDefinition definition = FundamentalAndReference.Definition(instruments)
+				IDataSetDefinition definition = MELTANO.Data.Content.Data.FundamentalAndReference.Definition(instruments)
 													  .Fields(new string[] { "TR.MASOperatingTZ" });
 
 				var response = definition.GetData();

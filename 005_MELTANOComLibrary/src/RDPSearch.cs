@@ -99,8 +99,8 @@ namespace MELTANO.ComLibrary
             // defines search properties for a specific asset class
             DefineSearchParams(assetClass);
 
-            // by default, range is set to ExploreView.S.
-            ISearchDefinition definition = Definition(Search.ExploreView.S).View(_view);
+            // by default, range is set to ExploreView.Entities.
+            ISearchDefinition definition = Definition(Search.ExploreView.Entities).View(_view);
 
             logger.Debug(() => "RDPSearch request. Asset: [" + assetClass + "] SearchCriteria: [" + searchCriteria + "] Parameters: [" + parameters + "]");
 

@@ -562,7 +562,7 @@ namespace MELTANO.Data.Core
             }
             string path = url.StartsWith("/")
                 ? $"{Configuration.BaseUrl}{url}"
-                : $"{Configuration.BaseUrl}:/{url}";
+                : $"{Configuration.BaseUrl}/{url}";
             return new Uri(path);
         }
 

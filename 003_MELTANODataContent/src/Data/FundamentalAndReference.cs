@@ -51,7 +51,7 @@ namespace MELTANO.Data.Content.Data
             where T : class
         {
             // Get Data
-            var response = await WaitTicketAsync(session, await accessor.GetDataAsync(session, cancellationToken), asyncRetryInMillisecs, cancellationToken);
+            var response = await WaitTicketAsync(session, await accessor.GetDataAsync(session, cancellationToken).ConfigureAwait(false), asyncRetryInMillisecs, cancellationToken).ConfigureAwait(false);
 
             // Process the data response
             if (_dataConfig is null)
@@ -98,7 +98,7 @@ namespace MELTANO.Data.Content.Data
                     // Cancellation during the delay throws TaskCanceledException instead of
                     // returning the last response.
                     await Task.Delay(retryInMillisecs, cancellationToken).ConfigureAwait(false);
-                    response = await WaitTicketAsync(session, await definition.GetDataAsync(cancellationToken), retryInMillisecs, cancellationToken).ConfigureAwait(false);
+                    response = await WaitTicketAsync(session, await definition.GetDataAsync(session, cancellationToken), retryInMillisecs, cancellationToken).ConfigureAwait(false);
                 }
             }
 
@@ -249,8 +249,8 @@ namespace MELTANO.Data.Content.Data
 
             // Read from session config on every call and written into the shared Params, so
             // concurrent calls with different sessions see each other's flag.
-            RequestParams.UseUDF = session.ConfigDb.ApiParam("data.datagrid.use_udf", defval: false);
-            var retryInMillisecs = session.ConfigDb.ApiParam("data.datagrid.async_retry_time_in_ms", defval: 3_000);
+            RequestParams.UseUDF = session.ConfigDb.ApiParam("data.datagrid.use_udf", defaultVal: false);
+            var retryInMillisecs = session.ConfigDb.ApiParam("data.datagrid.async_retry_time_in_ms", defaultVal: 3_000);
             return FundamentalAndReference.ProcessResponseAsync(session, RequestParams, cb, RequestParams.UseUDF, retryInMillisecs, cancellationToken);
         }
 

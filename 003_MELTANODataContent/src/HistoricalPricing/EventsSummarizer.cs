@@ -21,7 +21,7 @@ namespace MELTANO.Data.Content.HistoricalPricing
 
         private const string BarKey = "DATE_TIME";
 
-        public EventsSummarizer(string instrument, IHistoricalProcessor processor, ISummarizerRules rules = null) : base(instrument, processor, Summaries.Interval.EVENTS, false, rules)
+        public EventsSummarizer(string instrument, IHistoricalProcessor processor, ISummarizerRules rules = null) : base(instrument, processor, Summaries.Interval.Event, false, rules)
         {
         }
 

@@ -4,7 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using MELTANO.Data.Core;
 using MELTANO.Data.Content.Data;
-using MELTANO.Data.Content.HistoricalPricing.Events;
+using static MELTANO.Data.Content.HistoricalPricing.Events;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 using MELTANO.Data.Content.Warning;
 
 namespace MELTANO.Data.Content.HistoricalPricing

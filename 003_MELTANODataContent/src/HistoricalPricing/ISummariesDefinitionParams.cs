@@ -1,5 +1,7 @@
 using MELTANO.Data.Content.Data;
-using MELTANO.Data.Content.HistoricalPricing.Summaries;
+using static MELTANO.Data.Content.HistoricalPricing.Summaries;
+using static MELTANO.Data.Content.HistoricalPricing.Events;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 #nullable enable
 

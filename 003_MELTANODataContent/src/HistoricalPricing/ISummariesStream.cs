@@ -2,6 +2,7 @@ using System;
 using MELTANO.Data.Delivery.Stream;
 using MELTANO.Data.Content.Data;
 using Newtonsoft.Json.Linq;
+using static MELTANO.Data.Content.HistoricalPricing.Summaries;
 
 namespace MELTANO.Data.Content.HistoricalPricing
 {

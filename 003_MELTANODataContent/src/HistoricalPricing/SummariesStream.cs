@@ -5,7 +5,8 @@ using MELTANO.Data.Core;
 using MELTANO.Data.Delivery.Stream;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Content.HistoricalPricing.TSI;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 using Newtonsoft.Json.Linq;
 using NLog;
 
@@ -199,7 +200,7 @@ namespace MELTANO.Data.Content.HistoricalPricing
 
                     // The reconnection handler is registered only after the stream reaches Open.
                     // On reconnection the processor is reset so the extraction starts again.
-                    if (OpenState == MELTANO.Data.Delivery.Stream.Stream.State.Open)
+                    if (OpenState == MELTANO.Data.Delivery.Stream.Stream.State.Opened)
                     {
                         // If there was a reset to our source, we need to reset this extraction
                         Session.OnEvent((code, obj, s) =>
@@ -232,7 +233,7 @@ namespace MELTANO.Data.Content.HistoricalPricing
         public Task CloseAsync()
         {
             // Closing acts only on an open stream. In any other state it completes at once.
-            if (OpenState == Stream.State.Open)
+            if (OpenState == Stream.State.Opened)
             {
                 return _stream?.CloseAsync();
             }

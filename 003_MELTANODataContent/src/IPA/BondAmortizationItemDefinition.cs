@@ -55,6 +55,8 @@ namespace MELTANO.Data.Content.IPA
             return this;
         }
 
+        public JToken Serialize() => RequestParams.Serialize();
+
         internal class Params : Bond.IAmortizationItemRequestParams, IFinancialAssetType
         {
             public Bond.AmortizationFreq? AmortizationFrequency

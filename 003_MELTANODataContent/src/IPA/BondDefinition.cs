@@ -220,7 +220,7 @@ namespace MELTANO.Data.Content.IPA
 
                 if (Outputs != null)
                 {
-                    bodyParameters.Add("outputs", new JArray(Outputs));
+                    bodyParameters.Add("outputs", new JArray(Outputs.Select(o => o.ToString())));
                 }
 
                 EndpointDefinition.BodyParameters(bodyParameters, false);
@@ -281,7 +281,7 @@ namespace MELTANO.Data.Content.IPA
 
                 AddIfExists(AccruedCalculationMethod, () => instrument.Add("accruedCalculationMethod", AccruedCalculationMethod.ToString()));
                 AddIfExists(AdjustInterestToPaymentDate, () => instrument.Add("adjustInterestToPaymentDate", AdjustInterestToPaymentDate.ToString()));
-                AddIfExists(AmortizationSchedule, () => instrument.Add("amortizationSchedule", new JArray(AmortizationSchedule)));
+                AddIfExists(AmortizationSchedule, () => instrument.Add("amortizationSchedule", new JArray(AmortizationSchedule.Select(item => item.Serialize()))));
                 AddIfExists(Direction, () => instrument.Add("direction", Direction.ToString()));
                 AddIfExists(EndDate, () => instrument.Add("endDate", EndDate));
                 AddIfExists(FirstAccrualDate, () => instrument.Add("firstAccrualDate", FirstAccrualDate));

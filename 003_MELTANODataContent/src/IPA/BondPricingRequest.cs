@@ -1,5 +1,5 @@
 using System;
-using MELTANO.Data.Content.IPA.Bond;
+using static MELTANO.Data.Content.IPA.Bond;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -344,7 +344,11 @@ namespace MELTANO.Data.Content.IPA
         }
 
         /// <inheritdoc />
-        public IPricingDefinition MarketValueInReportCcy(double value) => MarketValueInDealCcy(value);
+        public IPricingDefinition MarketValueInReportCcy(double value)
+        {
+            RequestParams.MarketValueInReportCcy = value;
+            return this;
+        }
 
         /// <inheritdoc />
         public IPricingDefinition NetPrice(double value)

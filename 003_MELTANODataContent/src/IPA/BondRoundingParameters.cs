@@ -87,7 +87,7 @@ namespace MELTANO.Data.Content.IPA
         /// Every field is nullable so that null means "not set"; only non-null fields reach the
         /// serialized request.
         /// </summary>
-        internal class Params : IRoundingParametersParams
+        internal class Params : IRoundingParametersParams, IFinancialAssetType
         {
             public Rounding? AccruedRounding { get; set; }
             public RoundingType? AccruedRoundingType { get; set; }

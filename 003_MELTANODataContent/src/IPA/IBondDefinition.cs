@@ -4,8 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using MELTANO.Data.Core;
 using MELTANO.Data.Content.Data;
-using MELTANO.Data.Content.IPA.Bond;
-using MELTANO.Data.Content.IPA.FinancialContracts;
+using static MELTANO.Data.Content.IPA.Bond;
+using static MELTANO.Data.Content.IPA.FinancialContracts;
 using MELTANO.Data.Content.Warning;
 
 namespace MELTANO.Data.Content.IPA

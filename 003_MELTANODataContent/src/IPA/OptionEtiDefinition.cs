@@ -63,7 +63,7 @@ namespace MELTANO.Data.Content.IPA
 
                 // create POST request definition
                 EndpointDefinition = EndpointRequest.Definition(endpoint)
-                    .Method(EndpointRequest.Method.Post);
+                    .Method(EndpointRequest.Method.POST);
 
                 // Create POST body
                 JObject body = new()
@@ -79,7 +79,7 @@ namespace MELTANO.Data.Content.IPA
 
                 if (Outputs is not null) // optional
                 {
-                    body.Add("outputs", new JArray(Outputs));
+                    body.Add("outputs", new JArray(Outputs.Select(o => o.ToString())));
                 }
 
                 // add the body to the request
@@ -208,6 +208,11 @@ namespace MELTANO.Data.Content.IPA
                 if (CbbcDefinition is IFinancialAssetType cbbcDefinition)
                 {
                     body.Add("cbbcDefinition", cbbcDefinition.Serialize());
+                }
+
+                if (BinaryDefinition is IFinancialAssetType binaryDefinition)
+                {
+                    body.Add("binaryDefinition", binaryDefinition.Serialize());
                 }
 
                 if (DealContract.HasValue)

@@ -306,7 +306,7 @@ namespace MELTANO.Data.Content.IPA
                 // The URL and endpoint definition are rebuilt on each call, so a change to the
                 // session config takes effect on the next request.
                 string url = session.ConfigDb.ApiUrl("data.quantitative-analytics-financial-contracts", "financial-contracts.sync");
-                EndpointDefinition = EndpointRequest.Definition(url).Method(EndpointRequest.Method.Post);
+                EndpointDefinition = EndpointRequest.Definition(url).Method(EndpointRequest.Method.POST);
 
                 // The universe is a JSON array holding one instrument object; fields and outputs
                 // sit beside it at the top level of the body.
@@ -321,7 +321,7 @@ namespace MELTANO.Data.Content.IPA
                     body.Add("fields", new JArray(Fields));
 
                 if (Outputs != null)
-                    body.Add("outputs", new JArray(Outputs));
+                    body.Add("outputs", new JArray(Outputs.Select(o => o.ToString())));
 
                 EndpointDefinition.BodyParameters(body);
                 EndpointDefinition.Closure(Closure);

@@ -48,13 +48,10 @@ namespace MELTANO.Data.Content.IPA
 
             public JToken Serialize()
             {
-                // The triggers are sent as strings from ToString() under the current culture, so a
-                // comma-decimal culture sends 1.25 as "1,25". The single binary builder sends its
-                // trigger as a number instead.
                 JObject j = new JObject { 
                     { "binaryType", BinaryType.ToString() },
-                    { "triggerUp", TriggerUp.ToString() },
-                    { "triggerDown", TriggerDown.ToString() },
+                    { "triggerUp", TriggerUp },
+                    { "triggerDown", TriggerDown },
                 };
 
                 if (SettlementType != null)

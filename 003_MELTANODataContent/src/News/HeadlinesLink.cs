@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Core;
 using MELTANO.Data.Delivery.Request;
-using MELTANO.Data.Configuration;
 
 namespace MELTANO.Data.Content.News
 {

@@ -10,6 +10,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using static MELTANO.Data.Content.News.MachineReadableNews;
+using Stream = MELTANO.Data.Delivery.Stream.Stream;
 
 namespace MELTANO.Data.Content.News
 {

@@ -14,5 +14,10 @@ namespace MELTANO.Data.Content.News
         /// Hot.
         /// </summary>
         Hot = 1,
+
+        /// <summary>
+        /// Update.
+        /// </summary>
+        Update = 2,
     }
 }

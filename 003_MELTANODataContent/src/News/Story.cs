@@ -198,6 +198,9 @@ namespace MELTANO.Data.Content.News
         }
     }
 
+    // Earlier copies of StoryDefinition and StoryResponse, left out of the build: the built ones are in
+    // StoryDefinition.cs and StoryResponse.cs.
+#if false
     /// <summary>
     /// Fluent builder for a single story; all sync overloads block on the async path.
     /// </summary>
@@ -379,4 +382,5 @@ namespace MELTANO.Data.Content.News
             }
         }
     }
+#endif
 }

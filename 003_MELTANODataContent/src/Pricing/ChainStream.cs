@@ -121,7 +121,7 @@ namespace MELTANO.Data.Content.Pricing
                     if (_tasks.Count > count)
                         continue;
                     // The whole chain counts as closed if any page stream ended closed.
-                    State = Stream.State.Open;
+                    State = Stream.State.Opened;
                     foreach (var t in _tasks)
                         if (t.Result == Stream.State.Closed)
                         {
@@ -149,7 +149,7 @@ namespace MELTANO.Data.Content.Pricing
 
         public async Task CloseAsync()
         {
-            if (State == Stream.State.Open)
+            if (State == Stream.State.Opened)
             {
                 foreach (var s in _Subscriptions)
                 {

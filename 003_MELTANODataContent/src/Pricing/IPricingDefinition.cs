@@ -1,5 +1,4 @@
 using MELTANO.Data.Core;
-using MELTANO.Data.Delivery.Endpoint;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

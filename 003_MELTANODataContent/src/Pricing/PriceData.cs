@@ -39,7 +39,7 @@ namespace MELTANO.Data.Content.Pricing
             if (IsSuccess)
             {
                 DataFields = mp.Fields(fields) as JObject;
-                _raw = mp.Raw;
+                _raw = mp.Raw?.DeepClone();
                 Raw["Fields"] = DataFields;
             }
             ItemName = mp.ItemName;

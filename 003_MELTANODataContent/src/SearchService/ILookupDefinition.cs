@@ -1,5 +1,4 @@
 using MELTANO.Data.Core;
-using MELTANO.Data.Delivery.Endpoint;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -130,7 +130,7 @@ namespace MELTANO.Data.Delivery.Queue
                     if (QueueEndpoint != null)
                     {
                         var uri = new Uri(QueueEndpoint);
-                        endPoint = "https://" + uri.Host; // Note: AWS won't accept the path that is part of the Uri when defining an AWS end point.
+                        endPoint = "https://" + uri.Authority; // Note: AWS won't accept the path that is part of the Uri when defining an AWS end point.
                     }
                     else
                     {

@@ -18,7 +18,8 @@ namespace MELTANO.Data.Delivery.Queue
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Endpoint to query to refresh cloud credentials
+        /// Endpoint to query to refresh cloud credentials when the session config has no
+        /// apis.auth.cloud-credentials entry
         /// </summary>
         public static string CloudCredentialsEndpoint { get; internal set; } = "https://api.solneto.com/auth/cloud-credentials/v1/";
         
@@ -168,7 +169,7 @@ namespace MELTANO.Data.Delivery.Queue
 
             try
             {
-                response = await EndpointRequest.Definition(CloudCredentialsEndpoint)
+                response = await EndpointRequest.Definition(Session.ConfigDb?.ApiUrl("auth.cloud-credentials", "root") ?? CloudCredentialsEndpoint)
                               .QueryParameter("endpoint", _endpoint)
                               .GetDataAsync(Session).ConfigureAwait(false);
             }

@@ -256,6 +256,7 @@ namespace MELTANO.Data.Delivery.Stream
 
             // Copy definition info from OMMStreamDefinition
             RequestParams = request.Clone() as IOMMStreamDefinitionParams;
+            StreamingUpdates = RequestParams.Streaming;
 
             Session = session;
             StreamSession = session as ISessionStream;

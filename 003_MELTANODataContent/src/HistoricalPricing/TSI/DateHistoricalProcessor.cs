@@ -152,7 +152,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
                 _container.StreamCb.InsertCb(_historicalData.Data);
             }
 
-            _openTask.TrySetResult(Delivery.Stream.Stream.State.Open);
+            _openTask.TrySetResult(Delivery.Stream.Stream.State.Opened);
             _openTask = null;
         }
 
@@ -270,7 +270,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
                 logger.Debug($"Requesting Historical Pricing for item: {_container.Instrument}. Definition Details: {_container.HistoricalDefinition})");
             }
 
-            return _container.HistoricalDefinition.GetDataAsync(default(CancellationToken));
+            return _container.HistoricalDefinition.GetDataAsync(_session, default(CancellationToken));
         }
 
         private async Task<string> ProcessHistoricalRequestAsync()

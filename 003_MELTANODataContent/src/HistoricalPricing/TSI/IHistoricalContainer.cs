@@ -1,5 +1,5 @@
 using MELTANO.Data.Content.Data;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI
 {

@@ -1,3 +1,4 @@
+using MELTANO.Data.Content.Data;
 using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
 using Newtonsoft.Json.Linq;
 using System;

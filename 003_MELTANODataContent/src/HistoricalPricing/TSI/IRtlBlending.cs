@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI
 {

@@ -1,5 +1,5 @@
 using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI
 {

@@ -1,10 +1,10 @@
-using MELTANO.Data.Shared;
 
 using Newtonsoft.Json.Linq;
 
 using NLog;
 
 using static MELTANO.Data.Content.HistoricalPricing.TSI.Summarizer;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI
 {

@@ -1,16 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
-using MELTANO.Data.Content.Search;
 using MELTANO.Data.Core;
 using MELTANO.Data.Delivery.Stream;
 using Newtonsoft.Json.Linq;
 using NLog;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI
 {
@@ -161,7 +160,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
             if (_openTask != null)
             {
                 _container.StreamCb.InsertCb(_historicalData.Data);
-                _openTask?.TrySetResult(Stream.State.Open);
+                _openTask?.TrySetResult(Stream.State.Opened);
                 _openTask = null;
             }
         }
@@ -268,7 +267,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
                 logger.Debug($"Requesting Historical Pricing for item: {_container.Instrument}. Definition details: {_container.HistoricalDefinition})");
             }
 
-            return _container.HistoricalDefinition.GetDataAsync();
+            return _container.HistoricalDefinition.GetDataAsync(_session);
         }
 
         /// <summary>

@@ -33,6 +33,10 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
             TasAuction = 100,
             TasMarketCondition = 101,
             TasSettlementPrice = 102,
+            // Masks of the clause record types a stream summarizes: trades, quotes and day summaries
+            // for daily-or-longer bars; trades and quotes for intraday bars and events.
+            Intraday = Tas | Taq | Summary,
+            NonDated = Tas | Taq,
         }
 
         public async Task<IInstrumentMeta> LoadMetadataAsync(IHistoricalContainer container, ISession session, Summaries.Interval interval)
@@ -48,7 +52,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
             }
 
             // Each load takes the semaphore on its own, so it is not held across both.
-            await LoadDictionaryAsync().ConfigureAwait(false);
+            await LoadDictionaryAsync(session).ConfigureAwait(false);
             await LoadGlobalAsync(session).ConfigureAwait(false);
 
             // Reset trace logging
@@ -60,7 +64,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
             return await LoadInstrumentAsync(session, container, interval).ConfigureAwait(false);
         }
 
-        private static async Task LoadDictionaryAsync()
+        private static async Task LoadDictionaryAsync(ISession session)
         {
             await _semaphore.WaitAsync().ConfigureAwait(false);
             try
@@ -69,7 +73,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
                 // the session-wide instance.
                 if (FidDictionary == null)
                 {
-                    FidDictionary = new FidDictionary();
+                    FidDictionary = new FidDictionary(new Metadata.Dictionaries.FidDefinition(session));
                     await FidDictionary.LoadDictionaryAsync().ConfigureAwait(false);
                 }
             }

@@ -125,7 +125,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
             // Qualifier fields are stored under the QUALIFIERS column, and date-time fields count
             // as present even without a column.
             var historicalField = ruleField.IsQualifier ? Qualifiers : ruleField.Field;
-            return _historicalBar.FieldExists(historicalField) || ruleField.DateTimeType != DateTimeType.None;
+            return _historicalBar.FieldExists(historicalField) || ruleField.DateTimeType != MarketRuleField.DateTimeType.None;
         }
 
         public bool DefinitionFieldExists(IMarketRuleField ruleField)

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
-using static MELTANO.Data.Content.HistoricalPricing.TSI.Summaries;
+using static MELTANO.Data.Content.HistoricalPricing.Summaries;
 using Newtonsoft.Json.Linq;
 using NLog;
 

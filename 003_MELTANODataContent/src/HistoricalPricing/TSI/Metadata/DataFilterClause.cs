@@ -1,4 +1,4 @@
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
 using Newtonsoft.Json.Linq;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata

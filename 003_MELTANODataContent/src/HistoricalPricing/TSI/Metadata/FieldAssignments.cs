@@ -3,6 +3,7 @@ using NLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 {

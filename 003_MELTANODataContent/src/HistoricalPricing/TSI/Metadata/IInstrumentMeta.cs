@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MELTANO.Data.Core;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
+using static MELTANO.Data.Content.HistoricalPricing.TSI.Rules;
 using Newtonsoft.Json.Linq;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata

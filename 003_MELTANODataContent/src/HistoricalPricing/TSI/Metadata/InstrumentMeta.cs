@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
-using MELTANO.Data.Delivery.Content;
 using MELTANO.Data.Delivery.Request;
-using MELTANO.Data.Content.HistoricalPricing.TSI.Summaries;
+using static MELTANO.Data.Content.HistoricalPricing.Summaries;
 using MELTANO.Data.Core;
 using NLog;
 using System;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using MELTANO.Data.Content.HistoricalPricing.TSI.InterData;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 {

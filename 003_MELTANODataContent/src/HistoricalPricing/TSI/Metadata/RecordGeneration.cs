@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MELTANO.Data.Content.UDF.Layout;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using NLog;
 
 using Newtonsoft.Json.Linq;
+using static MELTANO.Data.Content.HistoricalPricing.HistoricalPricing;
 
 namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 {

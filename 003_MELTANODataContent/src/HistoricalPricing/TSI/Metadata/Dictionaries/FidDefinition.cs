@@ -11,6 +11,15 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata.Dictionaries
 	internal class FidDefinition : IFidDefinition
 	{
 		private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+		private readonly MELTANO.Data.Core.ISession _session;
+
+		/// <summary>
+		/// The dictionary streams go on the given session, or the default session when none is given.
+		/// </summary>
+		public FidDefinition(MELTANO.Data.Core.ISession session = null)
+		{
+			_session = session;
+		}
 
         public Task LoadFidEntriesAsync(Action<JObject> callback)
         {
@@ -31,7 +40,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata.Dictionaries
 			return stream.OpenAsync();
 		}
 
-        private static IOMMItemStream GetStream(string definition, string domain, Action<JObject> responseParseAction)
+        private IOMMItemStream GetStream(string definition, string domain, Action<JObject> responseParseAction)
         {
 			// A non-streaming request, so the dictionary arrives as refresh messages and no
 			// updates follow; status and error messages are only logged and are not passed to the
@@ -40,7 +49,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata.Dictionaries
 				.Definition(new[] { definition })
 				.Domain(domain)
 				.ExtendedParams(GetDataVerbosityFilter())
-				.GetStream()
+				.GetStream(_session ?? MELTANO.Data.Core.Session.DefaultSession)
 				.Streaming(false)
 				.OnRefresh((item, msg, s) => responseParseAction.Invoke(msg))
 				.OnStatus((item, msg, s) => logger.Error($"Failed to load data dictionary: {msg}") )
