@@ -59,12 +59,10 @@ namespace MELTANO.ComLibrary
                         container[row, col] = (Boolean)data.ToObject<Boolean>();
                         break;
                     case JTokenType.Date:
-                        container[row, col] = (DateTime)data;
+                        container[row, col] = DataServices.ConvertToDateTime((DateTime)data, timeZone, instrTimeZone);
                         break;
                     case JTokenType.Float:
-                         // Float values are narrowed to single precision, so 0.1 comes back as
-                         // about 0.100000001.
-                         container[row, col] = (float)data.ToObject<float>();
+                         container[row, col] = data.ToObject<double>();
                         break;
                     case JTokenType.Integer:              
                         container[row, col] = ConvertToValue((JValue)data);

@@ -95,7 +95,7 @@ namespace MELTANO.ComLibrary
 		/// <summary>
 		/// True while either stream is open. Only one of the two is created per OpenStream call.
 		/// </summary>
-		public bool IsStreamActive => _summariesStream?.OpenState == Stream.State.Open || _eventsStream?.OpenState == Stream.State.Open;
+		public bool IsStreamActive => _summariesStream?.OpenState == Stream.State.Opened || _eventsStream?.OpenState == Stream.State.Opened;
 
 		public IHistoricalPricing Adjustments(object adjustments)
 		{
@@ -420,7 +420,7 @@ namespace MELTANO.ComLibrary
 
 		public IHistoricalPricing DisplayCell(Excel.Range cell)
 		{
-			_cell = cell;
+			_cell = cell?.Cells[1, 1];
 			return this;
 		}
 

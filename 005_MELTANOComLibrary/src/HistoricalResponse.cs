@@ -431,7 +431,7 @@ namespace MELTANO.ComLibrary
                     barRow++;
                 }
 
-                idx += (_fields.Count - 1);
+                idx += (_fields.Count - skipFieldsCount + 1);
             }
 
             return result;

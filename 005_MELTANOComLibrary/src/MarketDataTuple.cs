@@ -26,9 +26,7 @@ namespace MELTANO.ComLibrary
                     }
                 case JTokenType.Float:
                     {
-                        // JSON floats are narrowed to float, so digits beyond single precision are
-                        // lost.
-                        _value = property.Value.ToObject<float>();
+                        _value = property.Value.ToObject<double>();
 
                         break;
                     }

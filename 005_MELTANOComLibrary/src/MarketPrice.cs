@@ -567,9 +567,7 @@ namespace MELTANO.ComLibrary
                         cell.Value = DataServices.ConvertToValue((JValue)value);
                         break;
                     case JTokenType.Float:
-                        // Floating values are converted to float, so precision is reduced to about
-                        // seven significant digits.
-                        cell.Value = value.ToObject<float>();
+                        cell.Value = value.ToObject<double>();
                         break;
                     case JTokenType.Boolean:
                         cell.Value = value.ToObject<bool>();

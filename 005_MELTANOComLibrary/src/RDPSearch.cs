@@ -190,6 +190,12 @@ namespace MELTANO.ComLibrary
                     definition.Filter(_filter + " " + (string.IsNullOrWhiteSpace(_filter) || string.IsNullOrWhiteSpace(criterion) ? "" : " and ") + criterion);
                 }
             }
+
+            // A query alone keeps the asset class filter.
+            if (definition.Properties.Filter is null)
+            {
+                definition.Filter(_filter);
+            }
         }
 
         private void DefineSearchParams(AssetClassEnum assetClass)

@@ -5,10 +5,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -81,8 +79,7 @@ namespace MELTANO.StandIn.Server
     /// <summary>One OMM WebSocket connection.</summary>
     public sealed class OmmSession
     {
-        private readonly WebSocket _socket;
-        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        private readonly JsonWebSocket _socket;
         private readonly ConcurrentDictionary<int, OmmStream> _streams = new ConcurrentDictionary<int, OmmStream>();
         private int _loginId = 1;
         private CancellationTokenSource _pinger;
@@ -90,7 +87,7 @@ namespace MELTANO.StandIn.Server
         public OmmSession(ServerState state, WebSocket socket, bool secure)
         {
             State = state;
-            _socket = socket;
+            _socket = new JsonWebSocket(socket);
             Secure = secure;
             var settings = state.Data("omm.json");
             PingTimeout = (int?)settings?["PingTimeout"] ?? 30;
@@ -119,33 +116,7 @@ namespace MELTANO.StandIn.Server
             State.Market.Ticked += OnMarketTick;
             try
             {
-                var buffer = new byte[16 * 1024];
-                var message = new MemoryStream();
-                while (_socket.State == WebSocketState.Open)
-                {
-                    WebSocketReceiveResult result;
-                    try
-                    {
-                        result = await _socket.ReceiveAsync(buffer, aborted).ConfigureAwait(false);
-                    }
-                    catch (Exception ex) when (ex is WebSocketException || ex is OperationCanceledException)
-                    {
-                        break;
-                    }
-                    if (result.MessageType == WebSocketMessageType.Close)
-                    {
-                        await CloseSocketAsync(WebSocketCloseStatus.NormalClosure, "Bye").ConfigureAwait(false);
-                        break;
-                    }
-                    message.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage)
-                    {
-                        continue;
-                    }
-                    var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-                    message.SetLength(0);
-                    await ProcessFrameAsync(text).ConfigureAwait(false);
-                }
+                await _socket.ReceiveAsync(ProcessFrameAsync, aborted).ConfigureAwait(false);
             }
             finally
             {
@@ -156,40 +127,9 @@ namespace MELTANO.StandIn.Server
         }
 
         /// <summary>Sends the messages as one frame (a JSON array).</summary>
-        public async Task SendAsync(params JObject[] messages)
+        public Task SendAsync(params JObject[] messages)
         {
-            if (messages.Length == 0)
-            {
-                return;
-            }
-            var bytes = Encoding.UTF8.GetBytes(new JArray(messages).ToString(Formatting.None));
-            await _sendLock.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                if (_socket.State == WebSocketState.Open)
-                {
-                    await _socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
-                }
-            }
-            catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException || ex is OperationCanceledException)
-            {
-                // The client went away; the receive loop ends the session.
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-        }
-
-        private async Task CloseSocketAsync(WebSocketCloseStatus status, string reason)
-        {
-            try
-            {
-                await _socket.CloseOutputAsync(status, reason, CancellationToken.None).ConfigureAwait(false);
-            }
-            catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException)
-            {
-            }
+            return messages.Length == 0 ? Task.CompletedTask : _socket.SendAsync(messages);
         }
 
         private async Task ProcessFrameAsync(string text)
@@ -204,7 +144,7 @@ namespace MELTANO.StandIn.Server
                 await SendAsync(new JObject { ["Type"] = "Error", ["Text"] = "JSON parsing error: " + ex.Message, ["Debug"] = new JObject { ["Message"] = text } }).ConfigureAwait(false);
                 return;
             }
-            foreach (var msg in frame is JArray array ? array.OfType<JObject>() : new[] { frame as JObject }.Where(m => m != null))
+            foreach (var msg in JsonWebSocket.Messages(frame))
             {
                 await ProcessMessageAsync(msg).ConfigureAwait(false);
             }

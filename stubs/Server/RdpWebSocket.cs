@@ -11,10 +11,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Routing;
@@ -46,14 +44,13 @@ namespace MELTANO.StandIn.Server
         }
 
         private readonly ServerState _state;
-        private readonly WebSocket _socket;
-        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        private readonly JsonWebSocket _socket;
         private readonly ConcurrentDictionary<string, Subscription> _streams = new ConcurrentDictionary<string, Subscription>();
 
         public RdpSession(ServerState state, WebSocket socket)
         {
             _state = state;
-            _socket = socket;
+            _socket = new JsonWebSocket(socket);
         }
 
         public TokenInfo Token { get; private set; }
@@ -63,39 +60,7 @@ namespace MELTANO.StandIn.Server
             _state.Market.Ticked += OnMarketTick;
             try
             {
-                var buffer = new byte[16 * 1024];
-                var message = new MemoryStream();
-                while (_socket.State == WebSocketState.Open)
-                {
-                    WebSocketReceiveResult result;
-                    try
-                    {
-                        result = await _socket.ReceiveAsync(buffer, aborted).ConfigureAwait(false);
-                    }
-                    catch (Exception ex) when (ex is WebSocketException || ex is OperationCanceledException)
-                    {
-                        break;
-                    }
-                    if (result.MessageType == WebSocketMessageType.Close)
-                    {
-                        try
-                        {
-                            await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Bye", CancellationToken.None).ConfigureAwait(false);
-                        }
-                        catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException)
-                        {
-                        }
-                        break;
-                    }
-                    message.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage)
-                    {
-                        continue;
-                    }
-                    var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-                    message.SetLength(0);
-                    await ProcessFrameAsync(text).ConfigureAwait(false);
-                }
+                await _socket.ReceiveAsync(ProcessFrameAsync, aborted).ConfigureAwait(false);
             }
             finally
             {
@@ -104,26 +69,7 @@ namespace MELTANO.StandIn.Server
             }
         }
 
-        private async Task SendAsync(params JObject[] messages)
-        {
-            var bytes = Encoding.UTF8.GetBytes(new JArray(messages).ToString(Formatting.None));
-            await _sendLock.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                if (_socket.State == WebSocketState.Open)
-                {
-                    await _socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false);
-                }
-            }
-            catch (Exception ex) when (ex is WebSocketException || ex is ObjectDisposedException || ex is OperationCanceledException)
-            {
-                // The client went away; the receive loop ends the session.
-            }
-            finally
-            {
-                _sendLock.Release();
-            }
-        }
+        private Task SendAsync(params JObject[] messages) => _socket.SendAsync(messages);
 
         private static JObject StateMsg(string type, JToken streamId, int code, string text)
         {
@@ -142,7 +88,7 @@ namespace MELTANO.StandIn.Server
                 await SendAsync(StateMsg("Alarm", null, 400, "JSON parsing error: " + ex.Message)).ConfigureAwait(false);
                 return;
             }
-            foreach (var msg in frame is JArray array ? array.OfType<JObject>() : new[] { frame as JObject }.Where(m => m != null))
+            foreach (var msg in JsonWebSocket.Messages(frame))
             {
                 await ProcessMessageAsync(msg).ConfigureAwait(false);
             }

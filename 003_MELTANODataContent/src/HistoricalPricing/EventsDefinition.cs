@@ -14,16 +14,12 @@ namespace MELTANO.Data.Content.HistoricalPricing
     /// Mutable builder of an events (tick history) request: each setter overwrites its value in
     /// Params and returns this.
     /// </summary>
-    internal class EventsDefinition : IEventsDefinition
+    internal class EventsDefinition : HistoricalPricingDefinition<IEventsDefinitionParams, EventsDefinition.Params>, IEventsDefinition
     {
-        private Params RequestParams { get; } = new Params();
-
         public EventsDefinition(params string[] universe)
         {
             RequestParams.Universe = universe;
         }
-
-        public IEventsDefinitionParams Properties => RequestParams;
 
         public IEventsDefinition Universe(params string[] universe)
         {
@@ -138,49 +134,6 @@ namespace MELTANO.Data.Content.HistoricalPricing
             return this;
         }
 
-        public IDataSetResponse GetData(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(Action<IDataSetResponse, IEventsDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, Action<IDataSetResponse, IEventsDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(Action<IDataSetResponse, IEventsDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, Action<IDataSetResponse, IEventsDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            if (session is null)
-                throw new ArgumentNullException(nameof(session), "GetDataAsync invalid parameter.");
-
-            return HistoricalPricing.ProcessResponseAsync(session, RequestParams, cb, cancellationToken);
-        }
-
         public IEventsStream GetStream()
         {
             return GetStream(Session.DefaultSession);
@@ -191,34 +144,18 @@ namespace MELTANO.Data.Content.HistoricalPricing
             return new EventsStream(session, this);
         }
 
-        public override string ToString() => RequestParams.ToString();
-
-        internal class Params : IDataAccessor, IEventsDefinitionParams
+        internal class Params : HistoricalPricingParams, IDataAccessor, IEventsDefinitionParams
         {
             public string[] Universe { get; internal set; }
-            public string[] View { get; internal set; }
             public Events.EventType[] EventTypes { get; internal set; }
-            public string StartDate { get; internal set; }
-            public string EndDate { get; internal set; }
-            public Events.Adjustments[] Adjustments { get; internal set; }
             public uint? MaxCount { get; internal set; }
-            public HistoricalPricing.Sessions[] Sessions { get; internal set; }
             public bool? PinStart { get; internal set; }
-            public JObject ExtendedParams { get; internal set; }
-            public HistoricalPricing.Qos? Qos { get; internal set; }
             public string Service { get; internal set; }
-            public object Closure { get; internal set; }
 
             public Task<IEndpointResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
             {
-                var definition = HistoricalPricingRequest.Definition(session, "events", Universe, Closure)
-                    .QueryParameter("eventTypes", HistoricalPricingRequest.Join(EventTypes?.Select(t => t.ToString().ToLowerInvariant())))
-                    .QueryParameter("start", StartDate)
-                    .QueryParameter("end", EndDate)
-                    .QueryParameter("count", MaxCount?.ToString())
-                    .QueryParameter("fields", HistoricalPricingRequest.Join(View))
-                    .QueryParameter("adjustments", HistoricalPricingRequest.Join(Adjustments))
-                    .QueryParameter("sessions", HistoricalPricingRequest.Join(Sessions))
+                var definition = Window(HistoricalPricingRequest.Definition(session, "events", Universe, Closure)
+                    .QueryParameter("eventTypes", HistoricalPricingRequest.Join(EventTypes?.Select(t => t.ToString().ToLowerInvariant()))), MaxCount?.ToString())
                     .QueryParameter("qos", Qos?.ToString())
                     .QueryParameter("pinStart", PinStart?.ToString().ToLowerInvariant());
                 return HistoricalPricingRequest.GetDataAsync(definition, ExtendedParams, session, cancellationToken);

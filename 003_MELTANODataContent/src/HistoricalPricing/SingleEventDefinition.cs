@@ -14,16 +14,12 @@ namespace MELTANO.Data.Content.HistoricalPricing
     /// Builder of a single event request: the events view asked for one event (count 1), which
     /// is the latest event of the window.
     /// </summary>
-    internal class SingleEventDefinition : ISingleEventDefinition
+    internal class SingleEventDefinition : HistoricalPricingDefinition<ISingleEventDefinitionParams, SingleEventDefinition.Params>, ISingleEventDefinition
     {
-        private Params RequestParams { get; } = new Params();
-
         public SingleEventDefinition(string universe)
         {
             RequestParams.Universe = universe;
         }
-
-        public ISingleEventDefinitionParams Properties => RequestParams;
 
         public ISingleEventDefinition Universe(string universe)
         {
@@ -115,74 +111,15 @@ namespace MELTANO.Data.Content.HistoricalPricing
             return this;
         }
 
-        public IDataSetResponse GetData(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(Action<IDataSetResponse, ISingleEventDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, Action<IDataSetResponse, ISingleEventDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(Action<IDataSetResponse, ISingleEventDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, Action<IDataSetResponse, ISingleEventDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            if (session is null)
-                throw new ArgumentNullException(nameof(session), "GetDataAsync invalid parameter.");
-
-            return HistoricalPricing.ProcessResponseAsync(session, RequestParams, cb, cancellationToken);
-        }
-
-        public override string ToString() => RequestParams.ToString();
-
-        internal class Params : IDataAccessor, ISingleEventDefinitionParams
+        internal class Params : HistoricalPricingParams, IDataAccessor, ISingleEventDefinitionParams
         {
             public string Universe { get; internal set; }
-            public string[] View { get; internal set; }
             public Events.EventType[] EventTypes { get; internal set; }
-            public string StartDate { get; internal set; }
-            public string EndDate { get; internal set; }
-            public Events.Adjustments[] Adjustments { get; internal set; }
-            public HistoricalPricing.Qos? Qos { get; internal set; }
-            public HistoricalPricing.Sessions[] Sessions { get; internal set; }
-            public JObject ExtendedParams { get; internal set; }
-            public object Closure { get; internal set; }
 
             public Task<IEndpointResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
             {
-                var definition = HistoricalPricingRequest.Definition(session, "events", new[] { Universe }, Closure)
-                    .QueryParameter("eventTypes", HistoricalPricingRequest.Join(EventTypes?.Select(t => t.ToString().ToLowerInvariant())))
-                    .QueryParameter("start", StartDate)
-                    .QueryParameter("end", EndDate)
-                    .QueryParameter("count", "1")
-                    .QueryParameter("fields", HistoricalPricingRequest.Join(View))
-                    .QueryParameter("adjustments", HistoricalPricingRequest.Join(Adjustments))
-                    .QueryParameter("sessions", HistoricalPricingRequest.Join(Sessions))
+                var definition = Window(HistoricalPricingRequest.Definition(session, "events", new[] { Universe }, Closure)
+                    .QueryParameter("eventTypes", HistoricalPricingRequest.Join(EventTypes?.Select(t => t.ToString().ToLowerInvariant()))), "1")
                     .QueryParameter("qos", Qos?.ToString());
                 return HistoricalPricingRequest.GetDataAsync(definition, ExtendedParams, session, cancellationToken);
             }

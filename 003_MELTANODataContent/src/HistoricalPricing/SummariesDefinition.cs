@@ -15,16 +15,12 @@ namespace MELTANO.Data.Content.HistoricalPricing
     /// longer intervals (or none) go to the interday-summaries view, the others to
     /// intraday-summaries.
     /// </summary>
-    internal class SummariesDefinition : ISummariesDefinition
+    internal class SummariesDefinition : HistoricalPricingDefinition<ISummariesDefinitionParams, SummariesDefinition.Params>, ISummariesDefinition
     {
-        private Params RequestParams { get; } = new Params();
-
         public SummariesDefinition(params string[] universe)
         {
             RequestParams.Universe = universe;
         }
-
-        public ISummariesDefinitionParams Properties => RequestParams;
 
         public ISummariesDefinition Universe(params string[] universe)
         {
@@ -140,49 +136,6 @@ namespace MELTANO.Data.Content.HistoricalPricing
             return this;
         }
 
-        public IDataSetResponse GetData(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(Action<IDataSetResponse, ISummariesDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public IDataSetResponse GetData(ISession session, Action<IDataSetResponse, ISummariesDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, cb, cancellationToken).GetAwaiter().GetResult();
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(session, null, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(Action<IDataSetResponse, ISummariesDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            return GetDataAsync(Session.DefaultSession, cb, cancellationToken);
-        }
-
-        public Task<IDataSetResponse> GetDataAsync(ISession session, Action<IDataSetResponse, ISummariesDefinitionParams, ISession> cb, CancellationToken cancellationToken = default)
-        {
-            if (session is null)
-                throw new ArgumentNullException(nameof(session), "GetDataAsync invalid parameter.");
-
-            return HistoricalPricing.ProcessResponseAsync(session, RequestParams, cb, cancellationToken);
-        }
-
         public ISummariesStream GetStream()
         {
             return GetStream(Session.DefaultSession);
@@ -193,24 +146,14 @@ namespace MELTANO.Data.Content.HistoricalPricing
             return new SummariesStream(session, this);
         }
 
-        public override string ToString() => RequestParams.ToString();
-
-        internal class Params : IDataAccessor, ISummariesDefinitionParams
+        internal class Params : HistoricalPricingParams, IDataAccessor, ISummariesDefinitionParams
         {
             public string[] Universe { get; internal set; }
-            public string[] View { get; internal set; }
             public Summaries.Interval? Interval { get; internal set; }
-            public string StartDate { get; internal set; }
-            public string EndDate { get; internal set; }
-            public Events.Adjustments[] Adjustments { get; internal set; }
             public uint? MaxCount { get; internal set; }
-            public HistoricalPricing.Sessions[] Sessions { get; internal set; }
             public Summaries.TimestampLabel? TimestampLabel { get; internal set; }
-            public HistoricalPricing.Qos? Qos { get; internal set; }
             public string Service { get; internal set; }
             public bool? PinStart { get; internal set; }
-            public JObject ExtendedParams { get; internal set; }
-            public object Closure { get; internal set; }
 
             /// <summary>
             /// No interval counts as interday, the view's default being daily bars.
@@ -222,14 +165,8 @@ namespace MELTANO.Data.Content.HistoricalPricing
 
             public Task<IEndpointResponse> GetDataAsync(ISession session, CancellationToken cancellationToken = default)
             {
-                var definition = HistoricalPricingRequest.Definition(session, IsInterday() ? "interday-summaries" : "intraday-summaries", Universe, Closure)
-                    .QueryParameter("interval", Interval?.ToString())
-                    .QueryParameter("start", StartDate)
-                    .QueryParameter("end", EndDate)
-                    .QueryParameter("count", MaxCount?.ToString())
-                    .QueryParameter("fields", HistoricalPricingRequest.Join(View))
-                    .QueryParameter("adjustments", HistoricalPricingRequest.Join(Adjustments))
-                    .QueryParameter("sessions", HistoricalPricingRequest.Join(Sessions))
+                var definition = Window(HistoricalPricingRequest.Definition(session, IsInterday() ? "interday-summaries" : "intraday-summaries", Universe, Closure)
+                    .QueryParameter("interval", Interval?.ToString()), MaxCount?.ToString())
                     .QueryParameter("summaryTimestampLabel", TimestampLabel?.ToString())
                     .QueryParameter("qos", Qos?.ToString())
                     .QueryParameter("pinStart", PinStart?.ToString().ToLowerInvariant());
