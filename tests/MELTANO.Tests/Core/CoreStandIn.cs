@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using MELTANO.Data.Core;
 using MELTANO.StandIn.Server;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,18 +20,36 @@ namespace MELTANO.Tests.Core
     /// is trusted here, and the user config of stubs/Server pointed at it. Its data is a copy whose
     /// assertion client gets 4 s tokens, so the assertion grant's refresh is seen within a test.
     /// </summary>
-    public sealed class CoreStandIn : IAsyncLifetime
+    public class CoreStandIn : IAsyncLifetime
     {
         public static string ServerDir([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../../stubs/Server"));
 
         private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "meltano-core-" + Guid.NewGuid().ToString("N"));
+        private readonly bool _https;
+
+        public CoreStandIn()
+        {
+        }
+
+        /// <summary>The stand-in on stubs/Server/data itself, wss:// on or off.</summary>
+        protected CoreStandIn(bool https)
+        {
+            _dataDir = null;
+            _https = https;
+        }
 
         public StandInServer Server { get; private set; }
 
         public bool HasWss => Server.HttpsPort > 0;
 
-        public async Task InitializeAsync()
+        public virtual async Task InitializeAsync()
         {
+            var pfx = Path.Combine(ServerDir(), "certs/localhost.pfx");
+            if (_dataDir == null)
+            {
+                Server = await StandInServer.StartAsync(new StandInOptions { HttpPort = 0, HttpsPort = _https ? 0 : -1, DataDir = Path.Combine(ServerDir(), "data"), PfxPath = pfx });
+                return;
+            }
             Directory.CreateDirectory(_dataDir);
             foreach (var file in Directory.GetFiles(Path.Combine(ServerDir(), "data")))
             {
@@ -40,14 +59,16 @@ namespace MELTANO.Tests.Core
             clients["assertion-clients"][0]["expires_in"] = 4;
             File.WriteAllText(Path.Combine(_dataDir, "clients.json"), clients.ToString());
 
-            var pfx = Path.Combine(ServerDir(), "certs/localhost.pfx");
             Server = await StandInServer.StartAsync(new StandInOptions { HttpPort = 0, HttpsPort = IsTrusted(pfx) ? 0 : -1, DataDir = _dataDir, PfxPath = pfx });
         }
 
-        public async Task DisposeAsync()
+        public virtual async Task DisposeAsync()
         {
             await Server.DisposeAsync();
-            Directory.Delete(_dataDir, true);
+            if (_dataDir != null)
+            {
+                Directory.Delete(_dataDir, true);
+            }
         }
 
         private static bool IsTrusted(string pfx)
@@ -98,6 +119,62 @@ namespace MELTANO.Tests.Core
             ["base-url"] = "",
             ["rdp-credentials"] = new JObject { ["client-credentials"] = new JObject { ["client-id"] = id, ["client-secret"] = secret } }
         };
+    }
+
+    /// <summary>
+    /// The stand-in server (HTTP and wss://) and one open platform session against it, for a test class
+    /// through IClassFixture.
+    /// </summary>
+    public class SessionStandIn : CoreStandIn
+    {
+        private readonly JObject _apis;
+
+        public SessionStandIn() : this(true)
+        {
+        }
+
+        protected SessionStandIn(bool https, JObject apis = null) : base(https)
+        {
+            _apis = apis;
+        }
+
+        public ISession Session { get; private set; }
+
+        public override async Task InitializeAsync()
+        {
+            await base.InitializeAsync();
+            var credentials = new JObject { ["client-credentials"] = new JObject { ["client-id"] = "standin-client", ["client-secret"] = "standin-secret" } };
+            var rdp = new JObject { ["base-url"] = Server.HttpUrl, ["rdp-credentials"] = credentials };
+            if (_apis != null)
+            {
+                rdp["apis"] = _apis;
+            }
+            var config = new JObject { ["sessions"] = new JObject { ["platform"] = new JObject { ["default"] = "rdp", ["rdp"] = rdp } } };
+            Session = PlatformSession.Definition(config).GetSession();
+            Assert.Equal(MELTANO.Data.Core.Session.State.Opened, await Session.OpenAsync());
+        }
+
+        public override async Task DisposeAsync()
+        {
+            Session?.Dispose();
+            await base.DisposeAsync();
+        }
+    }
+
+    /// <summary>The stand-in server (HTTP only) and one open platform session against it.</summary>
+    public sealed class HttpStandIn : SessionStandIn
+    {
+        public HttpStandIn() : base(false)
+        {
+        }
+    }
+
+    /// <summary>The stand-in server (HTTP only) and one open platform session whose data grid retries after 20 ms.</summary>
+    public sealed class DataStandIn : SessionStandIn
+    {
+        public DataStandIn() : base(false, new JObject { ["data"] = new JObject { ["datagrid"] = new JObject { ["async_retry_time_in_ms"] = 20 } } })
+        {
+        }
     }
 
     [CollectionDefinition("Core")]

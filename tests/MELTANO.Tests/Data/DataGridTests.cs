@@ -1,58 +1,13 @@
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Core;
-using MELTANO.StandIn.Server;
 using Newtonsoft.Json.Linq;
+using MELTANO.Tests.Core;
 using Xunit;
 
 namespace MELTANO.Tests.Data
 {
-    /// <summary>The stand-in server (HTTP only) and one open platform session against it.</summary>
-    public sealed class DataStandIn : IAsyncLifetime
-    {
-        public StandInServer Server { get; private set; }
-        public ISession Session { get; private set; }
-
-        private static string RepoRoot([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../.."));
-
-        public async Task InitializeAsync()
-        {
-            Server = await StandInServer.StartAsync(new StandInOptions
-            {
-                HttpPort = 0,
-                HttpsPort = -1,
-                DataDir = Path.Combine(RepoRoot(), "stubs/Server/data")
-            });
-            var config = new JObject
-            {
-                ["sessions"] = new JObject
-                {
-                    ["platform"] = new JObject
-                    {
-                        ["default"] = "rdp",
-                        ["rdp"] = new JObject
-                        {
-                            ["base-url"] = Server.HttpUrl,
-                            ["rdp-credentials"] = new JObject { ["client-credentials"] = new JObject { ["client-id"] = "standin-client", ["client-secret"] = "standin-secret" } },
-                            ["apis"] = new JObject { ["data"] = new JObject { ["datagrid"] = new JObject { ["async_retry_time_in_ms"] = 20 } } }
-                        }
-                    }
-                }
-            };
-            Session = PlatformSession.Definition(config).GetSession();
-            Assert.Equal(MELTANO.Data.Core.Session.State.Opened, await Session.OpenAsync());
-        }
-
-        public async Task DisposeAsync()
-        {
-            Session?.Dispose();
-            await Server.DisposeAsync();
-        }
-    }
-
     public class DataGridTests : IClassFixture<DataStandIn>
     {
         private readonly DataStandIn _standIn;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using MELTANO.Data.Content.ESG;
 using MELTANO.Data.Core;
-using MELTANO.Tests.Data;
+using MELTANO.Tests.Core;
 using Xunit;
 
 namespace MELTANO.Tests.ESG

@@ -3,57 +3,21 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MELTANO.Data.Content.News;
 using MELTANO.Data.Core;
-using MELTANO.StandIn.Server;
 using Newtonsoft.Json.Linq;
+using MELTANO.Tests.Core;
 using Xunit;
 
 namespace MELTANO.Tests.News
 {
-    /// <summary>The stand-in server (HTTP and wss://) and one open platform session against it.</summary>
-    public sealed class NewsStandIn : IAsyncLifetime
-    {
-        public StandInServer Server { get; private set; }
-        public ISession Session { get; private set; }
-        public static string ServerDir([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../../stubs/Server"));
-
-        public async Task InitializeAsync()
-        {
-            Server = await StandInServer.StartAsync(new StandInOptions
-            {
-                HttpPort = 0,
-                HttpsPort = 0,
-                DataDir = Path.Combine(ServerDir(), "data"),
-                PfxPath = Path.Combine(ServerDir(), "certs/localhost.pfx")
-            });
-            var credentials = new JObject { ["client-credentials"] = new JObject { ["client-id"] = "standin-client", ["client-secret"] = "standin-secret" } };
-            var config = new JObject
-            {
-                ["sessions"] = new JObject
-                {
-                    ["platform"] = new JObject { ["default"] = "rdp", ["rdp"] = new JObject { ["base-url"] = Server.HttpUrl, ["rdp-credentials"] = credentials } }
-                }
-            };
-            Session = PlatformSession.Definition(config).GetSession();
-            Assert.Equal(MELTANO.Data.Core.Session.State.Opened, await Session.OpenAsync());
-        }
-
-        public async Task DisposeAsync()
-        {
-            Session?.Dispose();
-            await Server.DisposeAsync();
-        }
-    }
-
-    public class NewsTests : IClassFixture<NewsStandIn>
+    public class NewsTests : IClassFixture<SessionStandIn>
     {
         private const string Urn = "urn:newsml:solneto.com:20250110:";
         private readonly ISession _session;
 
-        public NewsTests(NewsStandIn standIn)
+        public NewsTests(SessionStandIn standIn)
         {
             _session = standIn.Session;
         }
@@ -110,7 +74,7 @@ namespace MELTANO.Tests.News
         [Fact]
         public void Image_GetData_GivesThePngAsBytesOrInJson()
         {
-            var png = File.ReadAllBytes(Path.Combine(NewsStandIn.ServerDir(), "data/news-image.png"));
+            var png = File.ReadAllBytes(Path.Combine(SessionStandIn.ServerDir(), "data/news-image.png"));
 
             var asImage = Image.Definition("2025-01-10T081500Z_1_SOLN_IMG_IBM").ImageType(Image.ImageType.IMAGE).GetData(_session);
             var asJson = Image.Definition().ImageId("2025-01-10T120000Z_1_SOLN_IMG_VOD").ImageType(Image.ImageType.JSON).Rendition("thumbnail").GetData(_session);
@@ -180,7 +144,7 @@ namespace MELTANO.Tests.News
         [Fact]
         public void MachineReadableNews_Stories_ReassembleFromInterleavedFragments()
         {
-            var expected = JObject.Parse(File.ReadAllText(Path.Combine(NewsStandIn.ServerDir(), "data/news.json")))["stories"]
+            var expected = JObject.Parse(File.ReadAllText(Path.Combine(SessionStandIn.ServerDir(), "data/news.json")))["stories"]
                 .ToDictionary(s => (string)s["title"], s => (string)s["body"]);
 
             var stories = Collect<IMRNStoryData>("MRN_STORY", expected.Count, (s, cb) => s.OnNewsStory((story, _) => cb(story)));

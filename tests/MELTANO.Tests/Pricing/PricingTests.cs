@@ -1,67 +1,23 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
-using System.Threading.Tasks;
 using MELTANO.Data.Content.Pricing;
 using MELTANO.Data.Core;
-using MELTANO.StandIn.Server;
 using Newtonsoft.Json.Linq;
+using MELTANO.Tests.Core;
 using Xunit;
 using static MELTANO.Data.Delivery.Stream.Stream;
 
 namespace MELTANO.Tests.PricingAndChains
 {
-    /// <summary>The stand-in server (HTTP and wss://) and one open platform session against it.</summary>
-    public sealed class PricingStandIn : IAsyncLifetime
-    {
-        public StandInServer Server { get; private set; }
-        public ISession Session { get; private set; }
-
-        private static string RepoRoot([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../.."));
-
-        public async Task InitializeAsync()
-        {
-            var server = Path.Combine(RepoRoot(), "stubs/Server");
-            Server = await StandInServer.StartAsync(new StandInOptions
-            {
-                HttpPort = 0,
-                HttpsPort = 0,
-                DataDir = Path.Combine(server, "data"),
-                PfxPath = Path.Combine(server, "certs/localhost.pfx")
-            });
-            var credentials = new JObject { ["client-credentials"] = new JObject { ["client-id"] = "standin-client", ["client-secret"] = "standin-secret" } };
-            var config = new JObject
-            {
-                ["sessions"] = new JObject
-                {
-                    ["platform"] = new JObject
-                    {
-                        ["default"] = "rdp",
-                        ["rdp"] = new JObject { ["base-url"] = Server.HttpUrl, ["rdp-credentials"] = credentials }
-                    }
-                }
-            };
-            Session = PlatformSession.Definition(config).GetSession();
-            Assert.Equal(MELTANO.Data.Core.Session.State.Opened, await Session.OpenAsync());
-        }
-
-        public async Task DisposeAsync()
-        {
-            Session?.Dispose();
-            await Server.DisposeAsync();
-        }
-    }
-
-    public class PricingTests : IClassFixture<PricingStandIn>
+    public class PricingTests : IClassFixture<SessionStandIn>
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
         private readonly ISession _session;
 
-        public PricingTests(PricingStandIn standIn)
+        public PricingTests(SessionStandIn standIn)
         {
             _session = standIn.Session;
         }

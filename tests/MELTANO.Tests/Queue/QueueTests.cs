@@ -1,58 +1,22 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using MELTANO.Data.Core;
 using MELTANO.Data.Delivery.Queue;
-using MELTANO.StandIn.Server;
 using Newtonsoft.Json.Linq;
+using MELTANO.StandIn.Server;
+using MELTANO.Tests.Core;
 using Xunit;
 
 namespace MELTANO.Tests.Queue
 {
-    /// <summary>The stand-in server (HTTP and HTTPS for the queue) and one open platform session against it.</summary>
-    public sealed class QueueStandIn : IAsyncLifetime
-    {
-        public StandInServer Server { get; private set; }
-        public ISession Session { get; private set; }
-        private static string ServerDir([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../../stubs/Server"));
-
-        public async Task InitializeAsync()
-        {
-            Server = await StandInServer.StartAsync(new StandInOptions
-            {
-                HttpPort = 0,
-                HttpsPort = 0,
-                DataDir = Path.Combine(ServerDir(), "data"),
-                PfxPath = Path.Combine(ServerDir(), "certs/localhost.pfx")
-            });
-            var credentials = new JObject { ["client-credentials"] = new JObject { ["client-id"] = "standin-client", ["client-secret"] = "standin-secret" } };
-            var config = new JObject
-            {
-                ["sessions"] = new JObject
-                {
-                    ["platform"] = new JObject { ["default"] = "rdp", ["rdp"] = new JObject { ["base-url"] = Server.HttpUrl, ["rdp-credentials"] = credentials } }
-                }
-            };
-            Session = PlatformSession.Definition(config).GetSession();
-            Assert.Equal(MELTANO.Data.Core.Session.State.Opened, await Session.OpenAsync());
-        }
-
-        public async Task DisposeAsync()
-        {
-            Session?.Dispose();
-            await Server.DisposeAsync();
-        }
-    }
-
-    public class QueueTests : IClassFixture<QueueStandIn>
+    public class QueueTests : IClassFixture<SessionStandIn>
     {
         private readonly ISession _session;
         private readonly List<JObject> _errors = new List<JObject>();
         private readonly IQueueManager _manager;
 
-        public QueueTests(QueueStandIn standIn)
+        public QueueTests(SessionStandIn standIn)
         {
             _session = standIn.Session;
             _manager = MELTANO.Data.Delivery.Queue.Queue.Definition(QueueSubscriptions.Url).CreateQueueManager()
