@@ -388,9 +388,9 @@ namespace MELTANO.ComLibrary
 				var freq = new Frequency();
 				freq.ParseInput(frequency);
 
-				// The events stream is used only when the request mode selected TAS, TAQ or
-				// TASTAQ. Every other case, including no interval at all, opens a summaries
-				// stream.
+				// The events stream is used only when the interval is Event (Interval(EVENTS) or
+				// INTERVAL:TICK, TAS, TAQ or TASTAQ). Every other case, including no interval at
+				// all, opens a summaries stream.
 				if (_interval == MELTANO.Data.Content.HistoricalPricing.Summaries.Interval.Event)
 				{
 					OpenEventsStream(instrumentString, freq, service);
