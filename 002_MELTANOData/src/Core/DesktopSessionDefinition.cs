@@ -222,7 +222,7 @@ namespace MELTANO.Data.Core
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("{");
                 sb.AppendLine("\tAppKey: " + AppKey);
-                sb.AppendLine("\tPort(s): " + String.Join(",", Ports));
+                sb.AppendLine("\tPort(s): " + String.Join(",", Ports ?? new int[0]));
                 sb.AppendLine("}");
 
                 return sb.ToString();
