@@ -124,7 +124,7 @@ namespace MELTANO.Data.Core
                     await Session.RefreshStreamTokenAsync().ConfigureAwait(false);
                 }
 
-                // Undoes the 15 second retry interval set after a transport failure.
+                // Undoes the 15 second retry interval set after a failed refresh.
                 if (RefreshTimer.Interval != ActualTimerInterval)
                 {
                     RefreshTimer.Interval = ActualTimerInterval;
@@ -132,12 +132,12 @@ namespace MELTANO.Data.Core
 
                 Session.ReportSessionStateChange(Core.Session.State.Opened);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 logger.Warn(ex, "RDP access token refresh failed");
                 Session.ReportSessionEvent(Core.Session.EventCode.TokenRefreshFailed, ex.Message);
                 Session.ReportSessionStateChange(Core.Session.State.Pending);
-                // After a transport failure the refresh timer keeps running, retrying after 15 s
+                // After a failed refresh the timer keeps running, retrying after 15 s
                 // until a success restores the normal interval.
                 RefreshTimer.Interval = 1000 * 15;
             }
@@ -174,7 +174,7 @@ namespace MELTANO.Data.Core
                     Session.ReportSessionStateChange(Core.Session.State.Pending);
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 logger.Warn(ex, "RDP access token refresh failed");
                 Session.ReportSessionEvent(Core.Session.EventCode.TokenRefreshFailed, ex.Message);
