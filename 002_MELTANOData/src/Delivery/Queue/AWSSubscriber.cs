@@ -540,7 +540,9 @@ namespace MELTANO.Data.Delivery.Queue
                 /*****************************************
                  * Send the response to our user callback
                  ****************************************/
-                if (cb != null) cb(response, this);
+                var asyncCb = cb as Func<IQueueResponse, IQueueSubscriber, Task>;
+                if (asyncCb != null) await asyncCb(response, this).ConfigureAwait(false);
+                else if (cb != null) cb(response, this);
 
                 try //Attempt to delete the message from SQS, but log an error on failure to do so: AWSSQS will however then come back with the message in about 30 seconds
                 {
