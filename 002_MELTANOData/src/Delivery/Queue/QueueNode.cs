@@ -131,7 +131,10 @@ namespace MELTANO.Data.Delivery.Queue
             // Registering the same subscriber again replaces its callback. The first registration
             // triggers a refresh that notifies every subscriber. Later registrations get the
             // cached credentials at once.
-            _subscribers[subscriber] = cb;
+            lock (_lockObj)
+            {
+                _subscribers[subscriber] = cb;
+            }
             if (!_cloudCredentialsRefreshTimer.Enabled)
             {
                 result = await RefreshCloudCredentialsAsync().ConfigureAwait(false);
@@ -214,7 +217,7 @@ namespace MELTANO.Data.Delivery.Queue
 
         private void UpdateTimer()
         {
-            var expirationToken = _credentials["credentials"]?["expiration"];
+            var expirationToken = _credentials?["credentials"]?["expiration"];
 
             // If the expiration is missing or unreadable, the timer is left as it was, though
             // subscribers already have the new credentials.
@@ -229,6 +232,11 @@ namespace MELTANO.Data.Delivery.Queue
 
             // For example, an expiration 60 minutes away gives 54 minutes. An expiration already
             // passed gives a value of zero or less, which Timer.Interval rejects.
+            if (nextRefreshTime <= 0)
+            {
+                logger.Error($"Unable to Set Queue Cloud Credentials timer.  Expiration {expirationToken} has already passed.");
+                return;
+            }
             _cloudCredentialsRefreshTimer.Interval = nextRefreshTime;
             _cloudCredentialsRefreshTimer.Start();
             if (logger.IsEnabled(LogLevel.Debug))
