@@ -110,6 +110,20 @@ namespace MELTANO.Tests.Core
         }
 
         [Fact]
+        public async Task AsyncUpdateCallbackThatFails_DoesNotStopLaterMessages()
+        {
+            using var session = Deployed();
+            int updates = 0;
+            using var stream = OMMStream.Definition("MSFT.O").GetStream(session)
+                .OnUpdateAsync((item, msg, s) => Interlocked.Increment(ref updates) == 1
+                    ? Task.FromException(new InvalidOperationException("application callback failed"))
+                    : Task.CompletedTask);
+            await stream.OpenAsync();
+
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref updates) >= 3, Wait));
+        }
+
+        [Fact]
         public async Task NonStreamingDefinition_GivesASnapshotWithoutUpdates()
         {
             using var session = Deployed();

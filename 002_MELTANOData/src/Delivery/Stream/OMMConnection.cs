@@ -66,7 +66,10 @@ namespace MELTANO.Data.Delivery.Stream
             _retryTimer.Elapsed += HandleConnectionTimer;
             // RetryInSeconds is in seconds and Interval is in milliseconds. With AutoReset false
             // each Start gives a single attempt.
-            _retryTimer.Interval = StreamConfig.RetryInSeconds * 1000;
+            if (StreamConfig.RetryInSeconds > 0)
+            {
+                _retryTimer.Interval = StreamConfig.RetryInSeconds * 1000;
+            }
             _retryTimer.AutoReset = false;
 
             if (StreamConfig.KeepAlive)
@@ -390,7 +393,14 @@ namespace MELTANO.Data.Delivery.Stream
             // including its async callbacks, finishes before the next starts.
             var messageProcessor = new ActionBlock<string>(async data =>
                 {
-                    await ProcessMessageAsync(data).ConfigureAwait(false);
+                    try
+                    {
+                        await ProcessMessageAsync(data).ConfigureAwait(false);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error(e, "Application Exception while processing message: " + e.Message);
+                    }
                 },
                 new ExecutionDataflowBlockOptions()
                 {
