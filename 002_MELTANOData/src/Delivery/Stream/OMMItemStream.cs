@@ -339,7 +339,13 @@ namespace MELTANO.Data.Delivery.Stream
             if (IsOpening)
             {
                 var taskCompletionSource = streamNode.RequestParams.CompletionTask;
-                if (_completionTasks.TryGetValue(taskCompletionSource, out var node))
+                CompletionNode node;
+                bool found;
+                lock (_lockObj)
+                {
+                    found = _completionTasks.TryGetValue(taskCompletionSource, out node);
+                }
+                if (found)
                 {
                     // Once any item in a batch reports Opened, later states leave it as Opened.
                     if (node.state != Stream.State.Opened)
@@ -353,14 +359,16 @@ namespace MELTANO.Data.Delivery.Stream
                     // of 3, the third callback removes the node and sets the result.
                     if (--node.outstandingItems <= 0)
                     {
+                        bool allDone;
                         lock (_lockObj)
                         {
                             _completionTasks.Remove(taskCompletionSource);
+                            allDone = _completionTasks.Count == 0;
                         }
 
                         // CompleteCb fires once, when the last pending batch finishes, and before
                         // that batch's task gets its result.
-                        if (_completionTasks.Count == 0)
+                        if (allDone)
                         {
                             CompleteCb?.Invoke(this);
                         }
@@ -678,10 +686,13 @@ namespace MELTANO.Data.Delivery.Stream
                 // The node must be added before RequestAsync, because state callbacks look it up
                 // by this completion source.
                 _openCnt += itemParams.Items.Length;
-                _completionTasks.Add(itemParams.CompletionTask, new CompletionNode
+                lock (_lockObj)
                 {
-                    outstandingItems = items.Count(),
-                });
+                    _completionTasks.Add(itemParams.CompletionTask, new CompletionNode
+                    {
+                        outstandingItems = items.Count(),
+                    });
+                }
 
                 tasks.Add(connection.RequestAsync(itemParams, this));
             }
@@ -690,7 +701,10 @@ namespace MELTANO.Data.Delivery.Stream
             {
                 var itemParams = new Params(this, properties, properties.Items);
                 _openCnt += itemParams.Items.Length;
-                _completionTasks.Add(itemParams.CompletionTask, new CompletionNode());
+                lock (_lockObj)
+                {
+                    _completionTasks.Add(itemParams.CompletionTask, new CompletionNode());
+                }
 
                 tasks.Add(connection.RequestAsync(itemParams, this));
             }
