@@ -115,8 +115,8 @@ namespace MELTANO.Data.Delivery.Stream
         }
 
         /// <summary>
-        /// Runs outside _lockObj, so it can interleave with DefineStream and RemoveStream; the
-        /// concurrent dictionaries protect only single operations.
+        /// Takes _lockObj while it handles the message, so it does not interleave with DefineStream
+        /// and RemoveStream; the concurrent dictionaries protect only single operations.
         /// </summary>
         public OMMStreamNode ProcessResponse(JObject msg, State itemState, string itemCode = null)
         {
@@ -124,24 +124,27 @@ namespace MELTANO.Data.Delivery.Stream
             if (msg["ID"] is JValue valueId)
             {
                 var id = valueId.Value<int>();
-                if (!_openIds.TryGetValue(id, out OMMStreamNode nodeId))
+                lock (_lockObj)
                 {
-                    ProcessMissingNode(id, itemCode, msg);
-                    return null;
+                    if (!_openIds.TryGetValue(id, out OMMStreamNode nodeId))
+                    {
+                        ProcessMissingNode(id, itemCode, msg);
+                        return null;
+                    }
+
+                    switch (itemState)
+                    {
+                        case State.Closed:
+                            RemoveStream(id, nodeId);
+                            break;
+
+                        case State.Duplicated:
+                            nodeId = ReAssignStream(id, nodeId);
+                            break;
+                    }
+
+                    return nodeId;
                 }
-
-                switch (itemState)
-                {
-                    case State.Closed:
-                        RemoveStream(id, nodeId);
-                        break;
-
-                    case State.Duplicated:
-                        nodeId = ReAssignStream(id, nodeId);
-                        break;
-                }
-
-                return nodeId;
             }
             else
             {
@@ -242,6 +245,8 @@ namespace MELTANO.Data.Delivery.Stream
                         // add any non primary client to alt node
                         foreach (IOMMStreamCallback clientCallback in streamNode.ClientCb)
                         {
+                            if (clientCallback == clientCb)
+                                continue;
                             clientCallback.DuplicateStream = client.Key;
                             node.ClientCb.Add(clientCallback);
                         }
