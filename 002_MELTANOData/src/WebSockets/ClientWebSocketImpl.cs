@@ -176,7 +176,8 @@ namespace MELTANO.Data.WebSockets
                     } while (!result.EndOfMessage);
 
                     // Called once per complete message.
-                    _params.MessageCb(this, stringResult.ToString());
+                    if (result.MessageType != WebSocketMessageType.Close)
+                        _params.MessageCb(this, stringResult.ToString());
                 }
             }
             catch (Exception e)
