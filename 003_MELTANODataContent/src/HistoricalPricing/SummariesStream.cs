@@ -331,7 +331,6 @@ namespace MELTANO.Data.Content.HistoricalPricing
                 {
                     //Open process has been terminated
                     _openTask.TrySetResult(MELTANO.Data.Delivery.Stream.Stream.State.Closed);
-                    _sharedCancellationSource.Dispose();
                     logger.Error(ex, "Stream has been disposed during Refresh processing or inside the Refresh callback");
                 }
                 catch (Exception e)
@@ -408,6 +407,7 @@ namespace MELTANO.Data.Content.HistoricalPricing
                 if (disposing)
                 {
                     _sharedCancellationSource.Cancel();
+                    _sharedCancellationSource.Dispose();
                     _processor.Dispose();
                     _processor = null;
                     _container = null;
