@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -60,11 +61,10 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 			case MarketRuleOperator.LessThanOrEqualTo:
 				return left.CompareTo(right) <= 0;
 			case MarketRuleOperator.Contains:
-				// Contains walks the left value's child tokens; a JValue has none, so Contains is
-				// always false here and NotContains is always true.
-				return left.Contains<JToken>(right);
+				// Contains tests whether the left value's text contains the right value's text.
+				return left.ToString(null, CultureInfo.InvariantCulture).Contains(right.ToString(null, CultureInfo.InvariantCulture));
 			case MarketRuleOperator.NotContains:
-				return !left.Contains<JToken>(right);
+				return !left.ToString(null, CultureInfo.InvariantCulture).Contains(right.ToString(null, CultureInfo.InvariantCulture));
 			default:
 				return false;
 			}
