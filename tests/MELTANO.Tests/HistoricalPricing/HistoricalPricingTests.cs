@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MELTANO.Data.Content.Data;
 using MELTANO.Data.Content.HistoricalPricing;
+using MELTANO.Data.Content.HistoricalPricing.TSI.Metadata;
 using MELTANO.Data.Core;
 using Newtonsoft.Json.Linq;
 using MELTANO.Tests.Core;
@@ -34,6 +35,26 @@ namespace MELTANO.Tests.HistoricalPricing
         {
             Assert.True(events.TryTake(out var e, Wait), "no stream event in time");
             return e;
+        }
+
+        /// <summary>The trading day a time is summarized into, under one trading-session stanza of the metadata.</summary>
+        private static DateTime? TradingDay(string stanza, DateTime at)
+        {
+            new TradingSessions(new JArray(JObject.Parse(stanza)), null, new InstrumentMeta()).TrySummarizeTimestamp(at, out DateTime? day);
+            return day;
+        }
+
+        [Fact]
+        public void TradingSessions_SummarizeIntoTheTradingDayOfTheRolloverOrSession()
+        {
+            var rollover = "{summarizationModel: 0, rolloverTime: '0 17:00'}";
+            Assert.Equal(new DateTime(2025, 1, 10), TradingDay(rollover, new DateTime(2025, 1, 10, 10, 0, 0)));
+            Assert.Equal(new DateTime(2025, 1, 11), TradingDay(rollover, new DateTime(2025, 1, 10, 18, 0, 0)));
+            // A rollover at midnight of the day before is hour 24 counted back, a valid time.
+            Assert.NotNull(TradingDay("{summarizationModel: 0, rolloverTime: '-0 00:00'}", new DateTime(2025, 1, 10, 10, 0, 0)));
+            // A Sunday session traded for Friday goes back two days, not forward five nor back five.
+            var sundayForFriday = "{summarizationModel: 1, sessions: [{isOvernight: false, trades: [5, null, null, null, null, null, null]}]}";
+            Assert.Equal(new DateTime(2025, 1, 10), TradingDay(sundayForFriday, new DateTime(2025, 1, 12, 10, 0, 0)));
         }
 
         [Fact]

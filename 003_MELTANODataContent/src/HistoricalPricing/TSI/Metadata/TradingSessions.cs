@@ -229,6 +229,11 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 							// before.
 							hour = 24 - _rollover.Hour;
 							currentDateTime = datetime.AddDays(-(_rollover.Day + 1));
+							if (hour == 24)
+							{
+								hour = 0;
+								currentDateTime = currentDateTime.AddDays(1);
+							}
 							break;
 						default:
 							hour = _rollover.Hour;
@@ -245,8 +250,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 					}
 
 
-					// This DateTime constructor throws if hour falls outside 0 to 23, for example
-					// when a Yesterday rollover has hour 0 and hour becomes 24.
+					// This DateTime constructor throws if hour falls outside 0 to 23.
 					DateTime dtToday = new DateTime(
 						currentDateTime.Year,
 						currentDateTime.Month,
@@ -268,7 +272,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 					}
 					else if (datetime >= dtToday)
 					{
-						double dayDiff = Math.Abs((datetime - dtYesterday).TotalDays) + 1;
+						double dayDiff = Math.Abs((datetime - dtToday).TotalDays) + 1;
 						datetime = datetime.AddDays(dayDiff);
 						date = new DateTime(datetime.Year, datetime.Month, datetime.Day, 0, 0, 0, DateTimeKind.Utc);
 					}
@@ -540,7 +544,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 						int forward = dayVal - dayOfWeek;
 						if (forward <= 3)
 							return forward;
-						return dayOfWeek - dayVal;
+						return dayVal - dayOfWeek - 7;
 					}
 
 					return 0;
