@@ -50,7 +50,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
 
             // Must run after the header setup: the bar is built against _updatedHeaders. It must
             // also run before SetLastStreamingDate, which reads _fullBar. If the history has no
-            // data row, _fullBar stays null and the next step throws.
+            // data row, _fullBar stays null and the current UTC time is used instead.
             UpdateMostRecentBarFrom(historicalData);
             SetTimeStampLableFrom(historicalData);
             SetLastStreamingDate(historicalData, interval);
@@ -58,7 +58,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
 
         private void SetLastStreamingDate(JToken historicalData, Interval interval)
         {
-            DateTime historicalRoundedDate = _fullBar.Timestamp;
+            DateTime historicalRoundedDate = _fullBar != null ? _fullBar.Timestamp : DateTime.UtcNow;
             DateTime blendingDate = _blendingTable != null ? _blendingTable.Timestamp : DateTime.UtcNow;
             // Streaming resumes from the earlier of the last historical bar and the blending
             // snapshot. Without a blending table, the current UTC time takes its place.
