@@ -258,7 +258,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
 			}
 			// An integer key field is treated as a blending value rather than a time, so the
 			// timestamp then falls back to the other datetime fields.
-			if (_dataTable.TryGetValue(_keyField, out var value) && value.Type == JTokenType.Integer)
+			if (_dataTable.TryGetValue(_keyField, out var value) && value != null && value.Type == JTokenType.Integer)
 			{
 				_blendingRtl = ((JToken)value).ToObject<int>();
 			}
@@ -266,7 +266,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
 
 		private bool DefineDateTime(string datetimeKey)
 		{
-			if (_dataTable.TryGetValue(datetimeKey, out var value) && (((JToken)value).Type == JTokenType.Date || ((JToken)value).Type == JTokenType.String))
+			if (_dataTable.TryGetValue(datetimeKey, out var value) && value != null && (((JToken)value).Type == JTokenType.Date || ((JToken)value).Type == JTokenType.String))
 			{
 				_timestamp = ((JToken)value).ToObject<DateTime>();
 				// Unspecified times are taken as already UTC, while local times are converted, so
