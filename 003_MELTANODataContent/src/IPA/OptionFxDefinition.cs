@@ -409,6 +409,12 @@ namespace MELTANO.Data.Content.IPA
                 if (Tenor != null)
                     instrument.Add("tenor", Tenor!);
 
+                if (LotSize != null)
+                    instrument.Add("lotSize", LotSize!);
+
+                if (DealContract != null)
+                    instrument.Add("dealContract", DealContract!);
+
                 AddDefinitionFields(instrument);
 
                 return instrument;
