@@ -45,7 +45,7 @@ namespace MELTANO.Data.Content.News
                 {
                     Response = response;
                 }
-                else if (this.Data!.Raw is JArray jArray1 && response.Data!.Raw is JArray jArray2)
+                else if (this.Data?.Raw is JArray jArray1 && response.Data!.Raw is JArray jArray2)
                 {
                     jArray1.Merge(jArray2);
                 }
@@ -56,7 +56,7 @@ namespace MELTANO.Data.Content.News
 
         private void AddHeadlines(IEndpointResponse pageResponse)
         {
-            if (pageResponse.IsSuccess && pageResponse.Data!.Raw["data"] is JArray headlines)
+            if (this.Data != null && pageResponse.IsSuccess && pageResponse.Data!.Raw["data"] is JArray headlines)
             {
                 foreach (JToken headline in headlines)
                 {
