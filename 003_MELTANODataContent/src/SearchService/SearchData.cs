@@ -128,7 +128,7 @@ namespace MELTANO.Data.Content.SearchService
             foreach (var prop in hit.Properties())
             {
                 // Marks this field as having data, so the column is kept after the rows are added.
-                this._fields.Remove(prop.Name);
+                this._fields.RemoveAll(f => string.Equals(f, prop.Name, System.StringComparison.OrdinalIgnoreCase));
                 if (!table.Columns.Contains(prop.Name))
                 {
                     // Fields that were not selected still get a column when a hit returns them.
