@@ -219,9 +219,9 @@ namespace MELTANO.ComLibrary
 
         private int GetRowCount(IDataSet data)
         {
-            // Only the first response's data array is counted; a missing array yields 0 rows.
-            var responseData = data.Raw.SelectToken("responses[0].data") as JArray;
-            return responseData != null ? responseData.Count + 1 : 0;
+            // The data arrays of all responses are counted; when none is present this yields 0 rows.
+            var responseData = data.Raw.SelectTokens("responses[*].data").OfType<JArray>().ToList();
+            return responseData.Count > 0 ? responseData.Sum(a => a.Count) + 1 : 0;
         }
 
         private void ProcessErrors(object[,] data, JToken errors, IList<IErrorCell> errList)
