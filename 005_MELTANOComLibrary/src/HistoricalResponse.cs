@@ -96,7 +96,7 @@ namespace MELTANO.ComLibrary
                 {
                     TimeZoneInfo? tzi = null;
                     var instrument = isNotUniverse ? item : line[0].ToString();
-                    if (localTz?.TryGetValue(instrument!, out string? tzName) == true)
+                    if (instrument != null && localTz?.TryGetValue(instrument!, out string? tzName) == true)
                     {
                         tzi = TZConvert.GetTimeZoneInfo(tzName);
                     }

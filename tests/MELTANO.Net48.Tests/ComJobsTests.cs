@@ -202,6 +202,25 @@ namespace MELTANO.Net48.Tests
         }
 
         [Fact]
+        public void BlendStreamRotatesTheGridAndWritesUpdatesUnderTheirTitles()
+        {
+            Worksheet ws = fx.NewSheet();
+            var hp = new HistoricalPricing();
+            int inserts = 0;
+            hp.InsertCb += (item, data) => Interlocked.Increment(ref inserts);
+
+            hp.Fields("TRDPRC_1, NUM_MOVES").RequestMode("INTERVAL:1M NBROWS:3 TIMEZONE:UTC GRIDFORMAT:blend").DisplayCell(ws.Range["A1"])
+                .OpenStream("IBM.N", null, "FRQ:STREAM");
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref inserts) == 3, 10000));
+            hp.CloseStream();
+
+            // The updates of the 14:42 and 14:43 bars land in their rows before the next bar is inserted above them.
+            Assert.Equal(new object[] { Jan10(14, 44), 185.72, 1.0 }, Row(ws, "A3:C3"));
+            Assert.Equal(new object[] { Jan10(14, 43), 185.6, 2.0 }, Row(ws, "A4:C4"));
+            Assert.Equal(new object[] { Jan10(14, 42), 185.7, 3.0 }, Row(ws, "A5:C5"));
+        }
+
+        [Fact]
         public void FundamentalAndReferenceWritesTitlesValuesAndErrorComments()
         {
             Worksheet ws = fx.NewSheet();
