@@ -64,7 +64,10 @@ namespace MELTANO.Data.Delivery.Stream
 
             this._retryTimer.Elapsed += this.HandleConnectionTimer;
             // The timer takes milliseconds, so the default of 15 seconds becomes 15000.
-            this._retryTimer.Interval = this.StreamConfig.RetryInSeconds * 1000;
+            if (this.StreamConfig.RetryInSeconds > 0)
+            {
+                this._retryTimer.Interval = this.StreamConfig.RetryInSeconds * 1000;
+            }
             // Fires once per Start. It restarts only when a drop after login is seen or a retry
             // attempt throws.
             this._retryTimer.AutoReset = false;
