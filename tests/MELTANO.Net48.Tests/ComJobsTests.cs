@@ -65,8 +65,9 @@ namespace MELTANO.Net48.Tests
     }
 
     /// <summary>
-    /// COM jobs 17-20 called as a macro calls them, writing into the Excel stand-in. Expected values come from the
-    /// stand-in's data files (stubs/Server/data): historical.json, datagrid.json, search.json, instruments.json.
+    /// The COM classes (MarketPrice, HistoricalPricing, FundamentalAndReference, RDPSearch) called as a macro calls
+    /// them, writing into the Excel stand-in. Expected values come from the stand-in's data files (stubs/Server/data):
+    /// historical.json, datagrid.json, search.json, instruments.json.
     /// </summary>
     public class ComJobsTests : IClassFixture<ComJobsFixture>
     {
