@@ -21,18 +21,18 @@ internal sealed class MarketRuleCalcMidField : MarketRuleField, IMarketRuleField
 	public MarketRuleCalcMidField(JObject field)
 		: base(field)
 	{
-		string text = "value1";
-		string text2 = "value2";
+		string value1Key = "value1";
+		string value2Key = "value2";
 		// Both keys must be JSON objects; otherwise only a warning is logged and Value1 and Value2
 		// stay null.
-		if (field[text] is JObject jObject && field[text2] is JObject jObject2)
+		if (field[value1Key] is JObject value1Rule && field[value2Key] is JObject value2Rule)
 		{
-			Value1 = new FidValue(jObject);
-			Value2 = new FidValue(jObject2);
+			Value1 = new FidValue(value1Rule);
+			Value2 = new FidValue(value2Rule);
 		}
 		else
 		{
-			logger.Warn($"Failed to extract keys: '{text}' and/or '{text2}' from rule: {field}");
+			logger.Warn($"Failed to extract keys: '{value1Key}' and/or '{value2Key}' from rule: {field}");
 		}
 	}
 
@@ -42,15 +42,15 @@ internal sealed class MarketRuleCalcMidField : MarketRuleField, IMarketRuleField
 	/// </summary>
 	public JValue GenerateValue(ISummarizer summarizer, Action<int> qualifierCb = null)
 	{
-		JValue jValue = Value1.EvalulateValue(summarizer);
-		if (jValue != null)
+		JValue first = Value1.EvalulateValue(summarizer);
+		if (first != null)
 		{
-			JValue jValue2 = Value2.EvalulateValue(summarizer);
-			if (jValue2 != null)
+			JValue second = Value2.EvalulateValue(summarizer);
+			if (second != null)
 			{
 				// Mean rounded to five decimals, e.g. bid 1.234561 and ask 1.234579 give 1.23457.
-				double value = Math.Round((jValue.ToObject<double>() + jValue2.ToObject<double>()) / 2d, 5);
-				return new JValue(value);
+				double mid = Math.Round((first.ToObject<double>() + second.ToObject<double>()) / 2d, 5);
+				return new JValue(mid);
 			}
 		}
 		return null;

@@ -20,18 +20,18 @@ internal sealed class MarketRuleCalcMultiField : MarketRuleField, IMarketRuleFie
 	public MarketRuleCalcMultiField(JObject field)
 		: base(field)
 	{
-		string text = "value1";
-		string text2 = "value2";
+		string value1Key = "value1";
+		string value2Key = "value2";
 		// When either key is missing or not an object, the fields remain null and only a warning
 		// is logged.
-		if (field[text] is JObject jObject && field[text2] is JObject jObject2)
+		if (field[value1Key] is JObject value1Rule && field[value2Key] is JObject value2Rule)
 		{
-			_value1 = new FidValue(jObject);
-			_value2 = new FidValue(jObject2);
+			_value1 = new FidValue(value1Rule);
+			_value2 = new FidValue(value2Rule);
 		}
 		else
 		{
-			logger.Warn($"Failed to extract keys: '{text}' and/or '{text2}' from rule: {field}");
+			logger.Warn($"Failed to extract keys: '{value1Key}' and/or '{value2Key}' from rule: {field}");
 		}
 	}
 
@@ -40,13 +40,13 @@ internal sealed class MarketRuleCalcMultiField : MarketRuleField, IMarketRuleFie
 	/// </summary>
 	public JValue GenerateValue(ISummarizer summarizer, Action<int> qualifierCb = null)
 	{
-		JValue jValue = _value1.EvalulateValue(summarizer);
-		if (jValue != null)
+		JValue first = _value1.EvalulateValue(summarizer);
+		if (first != null)
 		{
-			JValue jValue2 = _value2.EvalulateValue(summarizer);
-			if (jValue2 != null)
+			JValue second = _value2.EvalulateValue(summarizer);
+			if (second != null)
 			{
-				return new JValue(jValue.ToObject<double>() * jValue2.ToObject<double>());
+				return new JValue(first.ToObject<double>() * second.ToObject<double>());
 			}
 		}
 		return null;

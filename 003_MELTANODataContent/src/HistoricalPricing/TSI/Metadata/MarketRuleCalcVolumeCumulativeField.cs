@@ -17,14 +17,14 @@ internal sealed class MarketRuleCalcVolumeCumulativeField : MarketRuleField, IMa
 	public MarketRuleCalcVolumeCumulativeField(JObject field)
 		: base(field)
 	{
-		string text = "cummulativeVolume";
-		if (!(field?[text] is JObject value))
+		string cumulativeVolumeKey = "cummulativeVolume";
+		if (!(field?[cumulativeVolumeKey] is JObject cumulativeVolumeRule))
 		{
-			logger.Warn($"Failed to extract '{text}' from rule: {field}");
+			logger.Warn($"Failed to extract '{cumulativeVolumeKey}' from rule: {field}");
 		}
 		else
 		{
-			_value = new FidValue(value);
+			_value = new FidValue(cumulativeVolumeRule);
 		}
 	}
 
@@ -33,20 +33,20 @@ internal sealed class MarketRuleCalcVolumeCumulativeField : MarketRuleField, IMa
 	/// </summary>
 	public JValue GenerateValue(ISummarizer summarizer, System.Action<int> qualifierCb = null)
 	{
-		JValue jValue = null;
-		JValue jValue2 = _value.EvalulateValue(summarizer);
-		if (jValue2 != null)
+		JValue volume = null;
+		JValue cumulativeVolume = _value.EvalulateValue(summarizer);
+		if (cumulativeVolume != null)
 		{
 			// The first cumulative value seen has no predecessor, so it yields null but still
 			// seeds the running total.
 			if (summarizer.PrevCumulativeVolume != null)
 			{
 				// For example, totals of 1500 then 1800 give 300; the subtraction uses int.
-				int value = jValue2.ToObject<int>() - summarizer.PrevCumulativeVolume.ToObject<int>();
-				jValue = new JValue(value);
+				int volumeChange = cumulativeVolume.ToObject<int>() - summarizer.PrevCumulativeVolume.ToObject<int>();
+				volume = new JValue(volumeChange);
 			}
-			summarizer.PrevCumulativeVolume = jValue2;
+			summarizer.PrevCumulativeVolume = cumulativeVolume;
 		}
-		return jValue;
+		return volume;
 	}
 }

@@ -19,49 +19,49 @@ internal sealed class MarketRuleCalcVolumeTradeCumulativeField : MarketRuleField
 	public MarketRuleCalcVolumeTradeCumulativeField(JObject field)
 		: base(field)
 	{
-		string text = "cummulativeVolume";
-		string text2 = "tradeVolume";
-		if (field[text] is JObject jObject && field[text2] is JObject jObject2)
+		string cumulativeVolumeKey = "cummulativeVolume";
+		string tradeVolumeKey = "tradeVolume";
+		if (field[cumulativeVolumeKey] is JObject cumulativeVolumeRule && field[tradeVolumeKey] is JObject tradeVolumeRule)
 		{
-			CumulativeVolume = new FidValue(jObject);
-			TradeVolume = new FidValue(jObject2);
+			CumulativeVolume = new FidValue(cumulativeVolumeRule);
+			TradeVolume = new FidValue(tradeVolumeRule);
 		}
 		else
 		{
-			logger.Warn($"Failed to extract keys: '{text}' and/or '{text2}' from rule: {field}");
+			logger.Warn($"Failed to extract keys: '{cumulativeVolumeKey}' and/or '{tradeVolumeKey}' from rule: {field}");
 		}
 	}
 
 	public JValue GenerateValue(ISummarizer summarizer, System.Action<int> qualifierCb = null)
 	{
-		JValue jValue = null;
+		JValue volume = null;
 		// Both operands are evaluated before branching because each one also feeds the running
 		// total below.
-		JValue jValue2 = CumulativeVolume.EvalulateValue(summarizer);
-		JValue jValue3 = TradeVolume.EvalulateValue(summarizer);
-		int num = ((summarizer.PrevCumulativeVolume != null) ? summarizer.PrevCumulativeVolume.ToObject<int>() : 0);
+		JValue cumulativeVolume = CumulativeVolume.EvalulateValue(summarizer);
+		JValue tradeVolume = TradeVolume.EvalulateValue(summarizer);
+		int prevCumulativeVolume = ((summarizer.PrevCumulativeVolume != null) ? summarizer.PrevCumulativeVolume.ToObject<int>() : 0);
 		// An explicit trade volume takes precedence; otherwise the change in the cumulative total
 		// is used, counting from zero when no prior total exists.
-		if (jValue3 != null)
+		if (tradeVolume != null)
 		{
-			jValue = jValue3;
+			volume = tradeVolume;
 		}
-		else if (jValue2 != null)
+		else if (cumulativeVolume != null)
 		{
-			int value = jValue2.ToObject<int>() - num;
-			jValue = new JValue(value);
+			int volumeChange = cumulativeVolume.ToObject<int>() - prevCumulativeVolume;
+			volume = new JValue(volumeChange);
 		}
-		if (jValue2 != null)
+		if (cumulativeVolume != null)
 		{
-			summarizer.PrevCumulativeVolume = jValue2;
+			summarizer.PrevCumulativeVolume = cumulativeVolume;
 		}
-		else if (jValue3 != null)
+		else if (tradeVolume != null)
 		{
 			// Without a cumulative value, the running total advances by the trade volume so that
 			// later differences stay consistent, e.g. previous 1000 plus trade 200 gives 1200.
-			int value2 = jValue3.ToObject<int>() + num;
-			summarizer.PrevCumulativeVolume = new JValue(value2);
+			int runningTotal = tradeVolume.ToObject<int>() + prevCumulativeVolume;
+			summarizer.PrevCumulativeVolume = new JValue(runningTotal);
 		}
-		return jValue;
+		return volume;
 	}
 }

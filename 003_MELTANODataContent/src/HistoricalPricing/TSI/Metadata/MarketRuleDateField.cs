@@ -25,14 +25,14 @@ internal sealed class MarketRuleDateField : MarketRuleField, IMarketRuleField
 	public MarketRuleDateField(JObject field)
 		: base(field)
 	{
-		string text = "dateGroup";
-		if (field[text] is JToken token)
+		string dateGroupKey = "dateGroup";
+		if (field[dateGroupKey] is JToken dateGroup)
 		{
-			ParseField(token, _dates, text);
+			ParseField(dateGroup, _dates, dateGroupKey);
 		}
 		else
 		{
-			logger.Warn($"Failed to extract key: '{text}' from rule: {field}");
+			logger.Warn($"Failed to extract key: '{dateGroupKey}' from rule: {field}");
 		}
 	}
 
@@ -45,18 +45,18 @@ internal sealed class MarketRuleDateField : MarketRuleField, IMarketRuleField
 		switch (token)
 		{
 			case JObject jObject:
-				if (jObject["value"] is JObject value)
+				if (jObject["value"] is JObject valueRule)
 				{
-					list.Add(new FidValue(value));
+					list.Add(new FidValue(valueRule));
 				}
 				break;
 			case JArray jArray:
 			{
 				foreach (JToken item in jArray)
 				{
-					if (item["value"] is JObject value2)
+					if (item["value"] is JObject itemValueRule)
 					{
-						list.Add(new FidValue(value2));
+						list.Add(new FidValue(itemValueRule));
 					}
 				}
 				break;
@@ -74,10 +74,10 @@ internal sealed class MarketRuleDateField : MarketRuleField, IMarketRuleField
 	{
 		foreach (IFidValue date in _dates)
 		{
-			JValue jValue = date.EvalulateValue(summarizer);
-			if (jValue != null)
+			JValue evaluated = date.EvalulateValue(summarizer);
+			if (evaluated != null)
 			{
-				return jValue;
+				return evaluated;
 			}
 		}
 		return null;

@@ -25,19 +25,19 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 	public MarketRuleDateTimeField(JObject field)
 		: base(field)
 	{
-		string text = "dateGroup";
-		string text2 = "timeGroup";
-		if (field[text] is JToken token && field[text2] is JToken token2)
+		string dateGroupKey = "dateGroup";
+		string timeGroupKey = "timeGroup";
+		if (field[dateGroupKey] is JToken dateGroup && field[timeGroupKey] is JToken timeGroup)
 		{
-			ParseField(token, _dates, text);
-			ParseField(token2, _times, text2);
+			ParseField(dateGroup, _dates, dateGroupKey);
+			ParseField(timeGroup, _times, timeGroupKey);
 			// Only COLLECT_DATETIME and DATETIME are flagged as date-time; other names parse the
 			// same way but report None.
 			_isDateTime = base.Field == "COLLECT_DATETIME" || base.Field == "DATETIME";
 		}
 		else
 		{
-			logger.Warn($"Failed to extract keys: '{text}' and/or '{text2}' from rule: {field}");
+			logger.Warn($"Failed to extract keys: '{dateGroupKey}' and/or '{timeGroupKey}' from rule: {field}");
 		}
 	}
 
@@ -46,18 +46,18 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 		switch (token)
 		{
 			case JObject jObject:
-				if (jObject["value"] is JObject value)
+				if (jObject["value"] is JObject valueRule)
 				{
-					list.Add(new FidValue(value));
+					list.Add(new FidValue(valueRule));
 				}
 				break;
 			case JArray jArray:
 			{
 				foreach (JToken item in jArray)
 				{
-					if (item["value"] is JObject value2)
+					if (item["value"] is JObject itemValueRule)
 					{
-						list.Add(new FidValue(value2));
+						list.Add(new FidValue(itemValueRule));
 					}
 				}
 				break;
@@ -75,17 +75,17 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 	/// </summary>
 	public JValue GenerateValue(ISummarizer summarizer, System.Action<int> qualifierCb = null)
 	{
-		System.DateTime? dateTime;
-		if ((dateTime = GenerateFieldValue(summarizer, _dates)).HasValue)
+		System.DateTime? date;
+		if ((date = GenerateFieldValue(summarizer, _dates)).HasValue)
 		{
-			System.DateTime valueOrDefault = dateTime.GetValueOrDefault();
-			System.DateTime? dateTime2 = GenerateFieldValue(summarizer, _times);
-			if (dateTime2.HasValue)
+			System.DateTime day = date.GetValueOrDefault();
+			System.DateTime? time = GenerateFieldValue(summarizer, _times);
+			if (time.HasValue)
 			{
-				System.DateTime valueOrDefault2 = dateTime2.GetValueOrDefault();
-				return new JValue(new System.DateTime(valueOrDefault.Year, valueOrDefault.Month, valueOrDefault.Day, valueOrDefault2.Hour, valueOrDefault2.Minute, valueOrDefault2.Second, valueOrDefault2.Millisecond, DateTimeKind.Utc));
+				System.DateTime timeOfDay = time.GetValueOrDefault();
+				return new JValue(new System.DateTime(day.Year, day.Month, day.Day, timeOfDay.Hour, timeOfDay.Minute, timeOfDay.Second, timeOfDay.Millisecond, DateTimeKind.Utc));
 			}
-			return new JValue(new System.DateTime(valueOrDefault.Year, valueOrDefault.Month, valueOrDefault.Day, 0, 0, 0, DateTimeKind.Utc));
+			return new JValue(new System.DateTime(day.Year, day.Month, day.Day, 0, 0, 0, DateTimeKind.Utc));
 		}
 		return null;
 	}
@@ -94,16 +94,16 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 	{
 		foreach (IFidValue value in values)
 		{
-			JValue jValue = value.EvalulateValue(summarizer);
-			if (jValue != null)
+			JValue evaluated = value.EvalulateValue(summarizer);
+			if (evaluated != null)
 			{
 				// Strings and dates are converted to UTC; any other token is read as milliseconds
 				// since midnight.
-				return jValue.Type switch
+				return evaluated.Type switch
 				{
-					JTokenType.String => ConvertToDateTime(jValue.ToObject<System.DateTime>()), 
-					JTokenType.Date => ConvertToDateTime(jValue.ToObject<System.DateTime?>()), 
-					_ => new System.DateTime?(NormalizeTimeInMillisec(jValue)), 
+					JTokenType.String => ConvertToDateTime(evaluated.ToObject<System.DateTime>()), 
+					JTokenType.Date => ConvertToDateTime(evaluated.ToObject<System.DateTime?>()), 
+					_ => new System.DateTime?(NormalizeTimeInMillisec(evaluated)), 
 				};
 			}
 		}
@@ -114,13 +114,13 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 	{
 		if (datetime.HasValue)
 		{
-			System.DateTime valueOrDefault = datetime.GetValueOrDefault();
+			System.DateTime value = datetime.GetValueOrDefault();
 			// Unspecified kinds are treated as already UTC, not as local time.
-			return valueOrDefault.Kind switch
+			return value.Kind switch
 			{
-				DateTimeKind.Unspecified => System.DateTime.SpecifyKind(valueOrDefault, DateTimeKind.Utc), 
-				DateTimeKind.Local => valueOrDefault.ToUniversalTime(), 
-				_ => valueOrDefault, 
+				DateTimeKind.Unspecified => System.DateTime.SpecifyKind(value, DateTimeKind.Utc), 
+				DateTimeKind.Local => value.ToUniversalTime(), 
+				_ => value, 
 			};
 		}
 		return datetime;
@@ -132,15 +132,15 @@ internal sealed class MarketRuleDateTimeField : MarketRuleField, IMarketRuleFiel
 	/// </summary>
 	private static System.DateTime NormalizeTimeInMillisec(JValue time)
 	{
-		int num = time.ToObject<int>();
-		int num2 = num / 1000;
-		int num3 = num2 / 60;
-		int num4 = num3 / 60;
+		int totalMilliseconds = time.ToObject<int>();
+		int totalSeconds = totalMilliseconds / 1000;
+		int totalMinutes = totalSeconds / 60;
+		int totalHours = totalMinutes / 60;
 		// Hours wrap at 24, so a value past a full day keeps only its time-of-day part.
-		int hour = num4 % 24;
-		int minute = num3 % 60;
-		int second = num2 % 60;
-		int millisecond = num % 1000;
+		int hour = totalHours % 24;
+		int minute = totalMinutes % 60;
+		int second = totalSeconds % 60;
+		int millisecond = totalMilliseconds % 1000;
 		return new System.DateTime(2000, 1, 1, hour, minute, second, millisecond, DateTimeKind.Utc);
 	}
 }

@@ -24,14 +24,14 @@ internal class MarketRuleField
     /// </summary>
     public MarketRuleField(JObject field)
     {
-        string text = "field";
-        if (field["field"] is not JValue jValue)
+        string fieldKey = "field";
+        if (field[fieldKey] is not JValue fieldName)
         {
-            logger.Warn($"Failed to extract '{text}' from rule: {field}");
+            logger.Warn($"Failed to extract '{fieldKey}' from rule: {field}");
         }
         else
         {
-            Field = jValue.ToString();
+            Field = fieldName.ToString();
         }
     }
 }
