@@ -148,7 +148,7 @@ namespace MELTANO.Data.Core
                 if (sessionName == null || sessionName == DefaultStanza)
                 {
                     JToken token =
-                        ((JToken)RequestParams.Config.UserConfigDb).SelectToken(DesktopSessionStanza + "." + DefaultStanza);
+                        RequestParams.Config.UserConfigDb.SelectToken(DesktopSessionStanza + "." + DefaultStanza);
 
                     // Only a scalar value is taken as a stanza name. An object or array at
                     // "default" is logged and ignored, leaving no stanza.
@@ -156,7 +156,7 @@ namespace MELTANO.Data.Core
                     {
                         sessionName = token.ToString();
                         defaultSession =
-                            ((JToken)RequestParams.Config.UserConfigDb).SelectToken(DesktopSessionStanza + "." + token) as JObject;
+                            RequestParams.Config.UserConfigDb.SelectToken(DesktopSessionStanza + "." + token) as JObject;
                     }
                     else if (token != null)
                     {
@@ -168,7 +168,7 @@ namespace MELTANO.Data.Core
                     // The name is joined into a JSON path, so a name containing a dot is read as a
                     // nested path. A result that is not an object counts as missing.
                     defaultSession =
-                        ((JToken)RequestParams.Config.UserConfigDb).SelectToken("sessions.desktop." + sessionName) as JObject;
+                        RequestParams.Config.UserConfigDb.SelectToken("sessions.desktop." + sessionName) as JObject;
                 }
 
                 // A missing stanza is only logged when a name was given or resolved. An absent

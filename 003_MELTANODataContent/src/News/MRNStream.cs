@@ -220,7 +220,7 @@ namespace MELTANO.Data.Content.News
                     // With TOT_SIZE 10000 and a 6000-byte first fragment, an envelope is stored
                     // and no callback runs yet. A second first fragment with the same key while
                     // one is pending makes Add throw ArgumentException.
-                    var item_key = $"{((JToken)update).SelectToken("Key.Name")}:{fields["MRN_SRC"]}:{fields["GUID"]}";
+                    var item_key = $"{update.SelectToken("Key.Name")}:{fields["MRN_SRC"]}:{fields["GUID"]}";
 
                     _envelopes.Add(item_key, new NewsEnvelope(fragment, totalSize));
                     return;
@@ -230,7 +230,7 @@ namespace MELTANO.Data.Content.News
             else
             {
                 //Combine all fragments
-                var item_key = $"{((JToken)update).SelectToken("Key.Name")}:{fields["MRN_SRC"]}:{fields["GUID"]}";
+                var item_key = $"{update.SelectToken("Key.Name")}:{fields["MRN_SRC"]}:{fields["GUID"]}";
                 // A continuation for which no first fragment is pending throws
                 // InvalidDataException.
                 if (_envelopes.TryGetValue(item_key, out var mrnUpdate))

@@ -260,15 +260,15 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI
 			// timestamp then falls back to the other datetime fields.
 			if (_dataTable.TryGetValue(_keyField, out var value) && value != null && value.Type == JTokenType.Integer)
 			{
-				_blendingRtl = ((JToken)value).ToObject<int>();
+				_blendingRtl = value.ToObject<int>();
 			}
 		}
 
 		private bool DefineDateTime(string datetimeKey)
 		{
-			if (_dataTable.TryGetValue(datetimeKey, out var value) && value != null && (((JToken)value).Type == JTokenType.Date || ((JToken)value).Type == JTokenType.String))
+			if (_dataTable.TryGetValue(datetimeKey, out var value) && value != null && (value.Type == JTokenType.Date || value.Type == JTokenType.String))
 			{
-				_timestamp = ((JToken)value).ToObject<DateTime>();
+				_timestamp = value.ToObject<DateTime>();
 				// Unspecified times are taken as already UTC, while local times are converted, so
 				// Timestamp is always UTC.
 				switch (_timestamp.Kind)

@@ -30,7 +30,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 				{
 					if (set.Count > 1 && index == 0)
 					{
-						count = ((JToken)value).ToObject<int?>() ?? 0;
+						count = value.ToObject<int?>() ?? 0;
 					}
 					else
 					{

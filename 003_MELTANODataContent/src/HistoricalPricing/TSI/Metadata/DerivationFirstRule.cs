@@ -23,7 +23,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 		{
 			for (int i = 0; i < set.Count; i++)
 			{
-				if (set[i].TryGetField(field, out var value) && ((JToken)value).Type != JTokenType.Null)
+				if (set[i].TryGetField(field, out var value) && value.Type != JTokenType.Null)
 				{
 					return value;
 				}

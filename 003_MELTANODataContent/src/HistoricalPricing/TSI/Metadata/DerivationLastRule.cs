@@ -24,7 +24,7 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 		{
 			for (int i = set.Count - 1; i >= 0; i--)
 			{
-				if (set[i].TryGetField(field, out var value) && ((JToken)value).Type != JTokenType.Null)
+				if (set[i].TryGetField(field, out var value) && value.Type != JTokenType.Null)
 				{
 					return value;
 				}

@@ -26,15 +26,15 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 			double? res = null;
 			for (int index = 0; index < set.Count; index++)
 			{
-				if (set[index].TryGetField(field, out var value) && ((JToken)value).Type != JTokenType.Null)
+				if (set[index].TryGetField(field, out var value) && value.Type != JTokenType.Null)
 				{
 					if (!res.HasValue)
 					{
-						res = ((JToken)value).ToObject<double>();
+						res = value.ToObject<double>();
 					}
 					else
 					{
-						res = Math.Max(res.Value, ((JToken)value).ToObject<double>());
+						res = Math.Max(res.Value, value.ToObject<double>());
 					}
 				}
 			}

@@ -26,16 +26,16 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 			double? res = null;
 			for (int index = 0; index < set.Count; index++)
 			{
-				if (set[index].TryGetField(field, out var value) && ((JToken)value).Type != JTokenType.Null)
+				if (set[index].TryGetField(field, out var value) && value.Type != JTokenType.Null)
 				{
 					if (!res.HasValue)
 					{
-						res = ((JToken)value).ToObject<double>();
+						res = value.ToObject<double>();
 					}
 					else
 					{
 						double? total = res;
-						double addend = ((JToken)value).ToObject<double>();
+						double addend = value.ToObject<double>();
 						res = ((!total.HasValue) ? new double?() : new double?(total.GetValueOrDefault() + addend));
 					}
 				}
