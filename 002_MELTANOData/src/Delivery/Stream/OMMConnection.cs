@@ -57,10 +57,10 @@ namespace MELTANO.Data.Delivery.Stream
                     .Url(StreamConfig.Url)
                     .Protocol(StreamConfig.Protocol)
                     .SecureConnection(StreamConfig.RequiresSecureConnection)
-                    .OnOpen(webSocket2 => OnWebSocketOpened())
-                    .OnMessage((webSocket2, msg) => OnWebSocketMessage(msg))
-                    .OnClose((webSocket2, msg) => OnWebSocketClosed(msg))
-                    .OnError((webSocket2, err) => OnWebSocketError(err))
+                    .OnOpen(ws => OnWebSocketOpened())
+                    .OnMessage((ws, msg) => OnWebSocketMessage(msg))
+                    .OnClose((ws, msg) => OnWebSocketClosed(msg))
+                    .OnError((ws, err) => OnWebSocketError(err))
                     .Properties);
 
             _retryTimer.Elapsed += HandleConnectionTimer;
@@ -771,12 +771,12 @@ namespace MELTANO.Data.Delivery.Stream
             // A missing Solicited flag counts as solicited.
             bool isSolicited = msg["Solicited"]?.Value<bool>() ?? true;
             //Make a copy as a recieved closed message can modify the client callback list
-            var cl_cb = cacheNode.ClientCb.ToList();
+            var clientCallbacks = cacheNode.ClientCb.ToList();
             try
             {
                 // Only exceptions thrown while starting the callbacks are caught here. A fault in
                 // the returned task reaches the caller.
-                return InvokeRefreshCallbacks(msg, cacheNode, isSolicited, cl_cb);
+                return InvokeRefreshCallbacks(msg, cacheNode, isSolicited, clientCallbacks);
             }
             catch (Exception e)
             {
@@ -788,7 +788,7 @@ namespace MELTANO.Data.Delivery.Stream
                 //Only notify waiting streams when the refresh is complete
                 if (isComplete)
                 {
-                    foreach (IOMMStreamCallback cb in cl_cb)
+                    foreach (IOMMStreamCallback cb in clientCallbacks)
                     {
 #pragma warning disable CS0618
                         if (cb.IsOpening)
@@ -880,10 +880,10 @@ namespace MELTANO.Data.Delivery.Stream
             _tasks.Clear();
             if (cacheNode != null)
             {
-                List<IOMMStreamCallback> cl_cb = cacheNode.ClientCb.ToList();
+                List<IOMMStreamCallback> clientCallbacks = cacheNode.ClientCb.ToList();
                 try
                 {
-                    foreach (IOMMStreamCallback cb in cl_cb)
+                    foreach (IOMMStreamCallback cb in clientCallbacks)
                     {
                         cb.StatusCb?.Invoke(cacheNode.Item, msg, cb.ItemStream);
                         if (cb.StatusCbAsync != null)
@@ -900,7 +900,7 @@ namespace MELTANO.Data.Delivery.Stream
                 {
                     //Ensure all waiting streams are notified.
 #pragma warning disable CS0618
-                    foreach (IOMMStreamCallback cb in cl_cb)
+                    foreach (IOMMStreamCallback cb in clientCallbacks)
                     {
                         // Every callback still opening is reported Closed after a status message,
                         // whatever cache state was chosen for its node, including AlreadyOpen.
