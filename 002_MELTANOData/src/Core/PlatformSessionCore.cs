@@ -104,13 +104,14 @@ namespace MELTANO.Data.Core
 
         private void ApplyConfigParams()
         {
-            // For example, AppName "Tool" and config app-name "desk" give "Tool_desk".
+            // For example, AppName "Tool" and config app-name "desk" give "Tool_desk". Without a
+            // config app-name, AppName stays as given.
             string appNameExtension = Session.ApplyEnvVar(Configuration.SessionParam("app-name", (string)null));
             if (SessionRequestParams.AppName is null)
             {
                 SessionRequestParams.AppName = appNameExtension;
             }
-            else
+            else if (appNameExtension != null)
             {
                 SessionRequestParams.AppName = SessionRequestParams.AppName + "_" + appNameExtension;
             }

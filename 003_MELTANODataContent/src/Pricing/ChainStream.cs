@@ -42,10 +42,15 @@ namespace MELTANO.Data.Content.Pricing
         readonly object lockObj = new object();
         Template currentTemplate;
         /// <summary>
-        /// Null until the first page is parsed. After that it only counts down, so summary links to
-        /// skip can span more than one page.
+        /// Null until the first page is parsed, and again after a close or recovery. After that it
+        /// only counts down, so summary links to skip can span more than one page.
         /// </summary>
         uint? skipSummaryCnt;
+        /// <summary>
+        /// Summary links skipped on each page, keyed by page name. Link field slots and REF_COUNT
+        /// count them, the stored list does not.
+        /// </summary>
+        private readonly Dictionary<string, int> skippedLinks = new ();
         readonly IOMMStreamDefinition _itemParams;
         bool isChainChanged;
         public bool StreamingUpdates { get; set; } = true;
@@ -76,6 +81,8 @@ namespace MELTANO.Data.Content.Pricing
                     constituents.Clear();
                     constituentsIdx.Clear();
                     linkFields.Clear();
+                    skippedLinks.Clear();
+                    skipSummaryCnt = null;
                 }
             });
         }
@@ -149,7 +156,8 @@ namespace MELTANO.Data.Content.Pricing
 
         public async Task CloseAsync()
         {
-            if (State == Stream.State.Opened)
+            // A page error or closed status sets Closed while the other pages are still open.
+            if (State == Stream.State.Opened || (State == Stream.State.Closed && _Subscriptions.Count > 0))
             {
                 foreach (var s in _Subscriptions)
                 {
@@ -162,6 +170,8 @@ namespace MELTANO.Data.Content.Pricing
                 constituents.Clear();
                 constituentsIdx.Clear();
                 linkFields.Clear();
+                skippedLinks.Clear();
+                skipSummaryCnt = null;
             }
         }
 
@@ -382,6 +392,7 @@ namespace MELTANO.Data.Content.Pricing
 
             string link = s_chainFields[currentTemplate].Link;
             var data = new List<string>();
+            uint skipBefore = skipSummaryCnt.Value;
             // Reads links 1 to refCnt inclusive. If skipSummaryCnt is 3 and refCnt is 14, links 1
             // to 3 are skipped and links 4 to 14 are kept. A second page then starts at index 11.
             for (var i = 1; i < refCnt + 1; i++)
@@ -405,6 +416,7 @@ namespace MELTANO.Data.Content.Pricing
             // on a repeated key.
             constituents.Add(item, data);
             constituentsIdx.Add(item);
+            skippedLinks.Add(item, (int)(skipBefore - skipSummaryCnt.Value));
             return true;
 
         }
@@ -428,17 +440,22 @@ namespace MELTANO.Data.Content.Pricing
                 // This is the offset of this page within the flattened list, used for callback
                 // indexes.
                 int chainIndex = GetChainIndex(item);
+                // Skipped summary links hold the first slots of the page and are not stored.
+                int skipped = skippedLinks[item];
 
                 // Process links
                 foreach (var pair in fields)
                 {
                     if (linkFields.TryGetValue(pair.Key, out var linkIndex))
                     {
-                        AddOrUpdateChain(item, chain, chainIndex, pair, linkIndex);
+                        if (linkIndex >= skipped)
+                        {
+                            AddOrUpdateChain(item, chain, chainIndex, pair, linkIndex - skipped);
+                        }
                     }
                     else if (pair.Key.Equals("REF_COUNT"))
                     {
-                        refCount = pair.Value.Value<int>();
+                        refCount = pair.Value.Value<int>() - skipped;
                     }
                 }
 
@@ -565,10 +582,10 @@ namespace MELTANO.Data.Content.Pricing
 
         static uint SkipSummaryCnt(JObject refresh)
         {
-            // Uses the first display field present. The count is 0 when none is present or the
-            // value is not in the configured map.
+            // Uses the first display field present. The count is 0 when none is present, no map is
+            // configured or the value is not in it.
             var preferredTemplateCategory = refresh["PREF_DISP"]?.ToString() ?? refresh["PREV_DISP"]?.ToString() ?? refresh["RDNDISPLAY"]?.ToString();
-            return preferredTemplateCategory != null && ChainTemplates.TryGetValue(preferredTemplateCategory, out var skipCnt) ? skipCnt : 0;
+            return preferredTemplateCategory != null && ChainTemplates?.TryGetValue(preferredTemplateCategory, out var skipCnt) == true ? skipCnt : 0;
         }
 
         private class ChainFields {

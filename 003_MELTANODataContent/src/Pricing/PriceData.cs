@@ -45,7 +45,7 @@ namespace MELTANO.Data.Content.Pricing
             ItemName = mp.ItemName;
         }
 
-        public int? ID => _raw["ID"]?.ToObject<int>();
+        public int? ID => _raw?["ID"]?.ToObject<int>();
 
         public JToken this[string fieldName] => DataFields?[fieldName];
 

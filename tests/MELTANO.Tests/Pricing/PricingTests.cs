@@ -64,6 +64,7 @@ namespace MELTANO.Tests.PricingAndChains
             Assert.True(prices["VOD.L"].IsSuccess);
             Assert.Equal(new[] { "BID", "ASK" }, ((JObject)prices["VOD.L"].Fields()).Properties().Select(p => p.Name));
             Assert.Equal("**The record could not be found", (string)prices["NOSUCH.X"].Status["Text"]);
+            Assert.Null(((PriceData)prices["NOSUCH.X"]).ID);
         }
 
         [Fact]
@@ -152,12 +153,31 @@ namespace MELTANO.Tests.PricingAndChains
             Assert.Equal("DOW JONES INDUS", stream.DisplayName);
             stream.Close();
             Assert.Equal(State.Closed, stream.OpenState);
+
+            // Reopened, the chain is built again from its first page, still without the summary link.
+            refreshed.Reset();
+            Assert.Equal(State.Opened, stream.Open());
+            Assert.True(refreshed.Wait(Wait));
+            Assert.DoesNotContain(".DJI", stream.Constituents);
+            Assert.Equal(30, stream.Constituents.Count);
+        }
+
+        [Fact]
+        public void ChainStream_ClosedByThePlatform_IsRequestedAgainOnReopen()
+        {
+            using var stream = Chain.Definition("0#.NOSUCH").GetStream(_session);
+
+            Assert.Equal(State.Closed, stream.Open());
+            stream.Close();
+            Assert.Equal(State.Closed, stream.Open());
         }
 
         [Fact]
         public void ChainStream_ConstituentsChange_IsReportedByAddRemoveAndUpdateCallbacks()
         {
-            // The stand-in's 0#.MOVERS chain moves to another list of names every two market ticks.
+            // The stand-in's 0#.MOVERS chain moves to another list of names every two market ticks,
+            // behind its summary link .MOVERS.
+            var versions = new[] { "IBM.N,MSFT.O,VOD.L", "IBM.N,VOD.L,TRI.N,EUR=", "MSFT.O,IBM.N,JPY=" };
             var replay = new List<string>();
             List<string> first = null, replayed = null, current = null;
             using var changed = new ManualResetEventSlim();
@@ -181,6 +201,8 @@ namespace MELTANO.Tests.PricingAndChains
 
             Assert.Equal(current, replayed);
             Assert.NotEqual(first, current);
+            Assert.Contains(string.Join(",", first), versions);
+            Assert.Contains(string.Join(",", current), versions);
         }
     }
 }

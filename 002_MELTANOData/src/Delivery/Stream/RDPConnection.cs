@@ -303,13 +303,21 @@ namespace MELTANO.Data.Delivery.Stream
 
         //Messages can come in busses of JSON messages.
         //This handles breaking them up and sending them to the right place.
+        //A message that fails is logged, so both processing loops go on with the next one.
         private void ProcessMessage(string data)
         {
-            JArray jsonObjMsg = JArray.Parse(data);
-
-            for (int i = 0; i < jsonObjMsg.Count; i++)
+            try
             {
-                ProcessJsonMsg(jsonObjMsg[i] as JObject);
+                JArray jsonObjMsg = JArray.Parse(data);
+
+                for (int i = 0; i < jsonObjMsg.Count; i++)
+                {
+                    ProcessJsonMsg(jsonObjMsg[i] as JObject);
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Application Exception while processing message: " + e.Message);
             }
         }
 

@@ -212,9 +212,8 @@ namespace MELTANO.Data.Content.HistoricalPricing.TSI.Metadata
 
 			if (_qualifierActions.Count > 0)
 			{
-				// The record takes this list by reference, so the next AssignFields call clears
-				// the record's actions too.
-				record.QualifierActions = _qualifierActions;
+				// The record takes a copy, so the next AssignFields call leaves its actions alone.
+				record.QualifierActions = new List<int>(_qualifierActions);
 			}
 		}
 
